@@ -39,7 +39,7 @@ namespace SOLNOTEC.Devices
             Generation = 3;
         }
         
-        public bool isStreaming
+        public override bool isStreaming
         {
             get
             {
@@ -84,7 +84,7 @@ namespace SOLNOTEC.Devices
         //  hub
         //  ----------------------------------------------------------------------------------------------
         
-        internal void synchroniseHub(JToken j)
+        internal void decodeGateway(JToken j)
         {
             onConsole?.Invoke("synchroniseHub (" + Address + ") {");
             
@@ -99,11 +99,11 @@ namespace SOLNOTEC.Devices
                 
                 if(g != null)
                 {
-                    MAC             = text(g["macaddress"], "macaddress");
+                    MAC             = text(g, "macaddress");
                     Name            = text(g, "name");
                     // A hub counts as secondary when this gateway reports primary but not
                     // connected.
-                    isSecondary     = flag(g["primary"], "primary") && !flag(g["connected"], "connected");
+                    isSecondary     = flag(g, "primary") && !flag(g, "connected");
                     
                     if(Serial == string.Empty)
                         Serial      = text(g, "serialnumber");
@@ -147,7 +147,7 @@ namespace SOLNOTEC.Devices
                     if(id < 0)
                         continue;
                     
-                    var b               = shade(id);
+                    var b               = find(id);
                     
                     if(b == null)
                     {
@@ -160,7 +160,7 @@ namespace SOLNOTEC.Devices
                         b.onConsole     = onConsole;
                         b.onException   = onException;
                         
-                        b.Room          = room(whole(s, "roomId", -1));
+                        b.assignRoom(room(whole(s, "roomId", -1)));
                         
                         // -1 is passed when the shade has no jog-overdrive field, so it stays
                         // distinct from a value of 0.
@@ -183,7 +183,7 @@ namespace SOLNOTEC.Devices
                         // A room is given only when a scene belongs to exactly one room. The id
                         // may arrive as a fractional number, so it is rounded: 3.0 gives 3.
                         if(s["roomIds"] is JArray ids && ids.Count == 1)
-                            b.Room      = room((int) Math.Round(Convert.ToDouble(((JValue) ids[0]).Value, CultureInfo.InvariantCulture)));
+                            b.assignRoom(room((int) Math.Round(Convert.ToDouble(((JValue) ids[0]).Value, CultureInfo.InvariantCulture))));
                         
                         b.onConsole     = onConsole;
                         b.onException   = onException;
@@ -221,19 +221,19 @@ namespace SOLNOTEC.Devices
             
             // batteryStrength values 1 and 12 are treated as mains power. Mains shades report
             // battery -1.
-            b.isMains           = operating == 1 || operating == 12;
+            b.assignMains(operating == 1 || operating == 12);
             // powerStatus maps as 3 or more to 100, 2 to 50, 1 to 20, 0 to 0, and missing or mains
             // to -1.
-            b.Battery           = b.isMains || powered < 0
+            b.assignBattery(b.isMains || powered < 0
                                 ? -1
                                 : powered >= 3 ? 100
                                 : powered == 2 ? 50
                                 : powered == 1 ? 20
-                                : 0;
+                                : 0);
             
             // Low battery means powerStatus 0 or 1, and never on mains.
-            b.isLow             = !b.isMains && powered >= 0 && powered <= 1;
-            b.UseCount          = whole(j, "useCount", 0);
+            b.assignBatteryLow(!b.isMains && powered >= 0 && powered <= 1);
+            b.assignUseCount(whole(j, "useCount", 0));
             
             bool jogging;
             
@@ -241,7 +241,7 @@ namespace SOLNOTEC.Devices
             
             // The going flag is set false while a jog is in progress, so a re-read does not
             // override the jog state.
-            bool goingChanged   = b.goingTo(!jogging);
+            bool goingChanged   = b.assignAvailable(!jogging);
             
             // Both are evaluated first, so the going state is updated even when the position has
             // not changed.
@@ -267,7 +267,7 @@ namespace SOLNOTEC.Devices
                 // example, 0.25 gives 0.5 and 0.75 gives 0.5.
                 var tilted  = t <= 0.5 ? t * 2 : (1 - t) * 2;
                 
-                return b.movement(tilted, null);
+                return b.assignPosition(tilted, null);
             }
             
             if(!has(position, "primaryPosition"))
@@ -281,7 +281,7 @@ namespace SOLNOTEC.Devices
                 tilt            = number(position, "positionTilt", 0);
             
             // Top-down shades store the inverted value: primaryPosition 0.3 gives 0.7.
-            return b.movement(b.isTopDown ? 1 - v : v, tilt);
+            return b.assignPosition(b.isTopDown ? 1 - v : v, tilt);
         }
         
         //  A command succeeds on 200 or 204 with no status or status 0. An unreachable hub
@@ -325,7 +325,7 @@ namespace SOLNOTEC.Devices
         //  actions
         //  ----------------------------------------------------------------------------------------------
         
-        internal override void job(PowerViewShade b, double percentage)
+        internal override void moveShade(PowerViewShade b, double percentage)
         {
             onConsole?.Invoke(string.Format("job (" + Address + ", {0}, {1}) {{", b?.Name, percentage));
             
@@ -341,7 +341,7 @@ namespace SOLNOTEC.Devices
                 
                 // Local state is updated only after the hub accepts the command. Tilt-on-closed
                 // shades reset tilt to 0.
-                b.movement(percentage, b.isTiltOnClosed ? 0 : default(double?));
+                b.assignPosition(percentage, b.isTiltOnClosed ? 0 : default(double?));
                 onUpdate?.Invoke(b);
             }
             catch(Exception ex)             { onException?.Invoke("Error in PowerViewGateway job (" + Address + ")", ex); }
@@ -350,7 +350,7 @@ namespace SOLNOTEC.Devices
         /// <summary>
         /// Sets the tilt: 'positionTilt' is 0..1.
         /// </summary>
-        internal override void tilt(PowerViewShade b, double percentage)
+        internal override void tiltShade(PowerViewShade b, double percentage)
         {
             onConsole?.Invoke(string.Format("tilt (" + Address + ", {0}, {1}) {{", b?.Name, percentage));
             
@@ -363,13 +363,13 @@ namespace SOLNOTEC.Devices
                     return;
                 
                 // Tilt-on-closed shades are shown closed while they tilt.
-                b.movement(b.isTiltOnClosed ? 0 : b.position, percentage);
+                b.assignPosition(b.isTiltOnClosed ? 0 : b.position, percentage);
                 onUpdate?.Invoke(b);
             }
             catch(Exception ex)             { onException?.Invoke("Error in PowerViewGateway tilt (" + Address + ")", ex); }
         }
         
-        internal override void homing(PowerViewShade b)
+        internal override void stopShade(PowerViewShade b)
         {
             onConsole?.Invoke(string.Format("homing (" + Address + ", {0}) {{", b?.Name));
             
@@ -385,7 +385,7 @@ namespace SOLNOTEC.Devices
             catch(Exception ex)             { onException?.Invoke("Error in PowerViewGateway homing (" + Address + ")", ex); }
         }
         
-        internal override void @go(PowerViewScene b)
+        internal override void fireScene(PowerViewScene b)
         {
             onConsole?.Invoke(string.Format("go (" + Address + ", {0}) {{", b?.Name));
             
@@ -554,7 +554,7 @@ namespace SOLNOTEC.Devices
                 if(what == string.Empty || what.StartsWith("WebServer", StringComparison.OrdinalIgnoreCase))
                     return;
                 
-                var b               = shade(whole(j, "id", -1));
+                var b               = find(whole(j, "id", -1));
                 
                 if(b == null)
                     return;
@@ -573,14 +573,14 @@ namespace SOLNOTEC.Devices
                     
                     case "stopped":
                         lock(_jogging)  _jogging.Remove(b.ShadeID);
-                        // A single | ensures palpitation runs even when goingTo has already
+                        // A single | ensures palpitation runs even when assignAvailable has already
                         // reported a change.
-                        changed     = b.goingTo(true) | palpitation(b, j["data"]);
+                        changed     = b.assignAvailable(true) | palpitation(b, j["data"]);
                         break;
                     
                     case "jogStarted":
                         lock(_jogging)  _jogging.Add(b.ShadeID);
-                        changed     = b.goingTo(false);
+                        changed     = b.assignAvailable(false);
                         break;
                     
                     case "shadeHomingFinished":

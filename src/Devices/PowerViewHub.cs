@@ -20,6 +20,7 @@ namespace SOLNOTEC.Devices
         public bool hasStop { get; protected set; } = true;
         public bool isOnline { get; protected set; }
         public bool isSecondary { get; protected set; }
+        public virtual bool isStreaming => isOnline;
         protected readonly object _lock = new object();
         protected readonly List<PowerViewShade> _shades = new List<PowerViewShade>();
         protected readonly List<PowerViewScene> _scenes = new List<PowerViewScene>();
@@ -190,8 +191,8 @@ namespace SOLNOTEC.Devices
             // Negative reported capabilities fall back to 0, so the range checks below always see
             // a non-negative value.
             if (normalized < 0) normalized = 0;
-            shade.setType(type);
-            shade.setCapability(normalized,
+            shade.assignShadeType(type);
+            shade.assignOptions(normalized,
                 normalized != 5,
                 normalized >= 7 && normalized <= 11,
                 normalized == 1 || normalized == 2 || normalized == 4 || normalized == 5 || normalized == 9 || normalized == 10,
@@ -206,9 +207,9 @@ namespace SOLNOTEC.Devices
             try
             {
                 isOnline = false;
-                // Only shades whose drv call reports a change raise onUpdate, so repeated offline
+                // Only shades whose assignAvailable call reports a change raise onUpdate, so repeated offline
                 // events do not flood updates.
-                foreach (var shade in Shades) if (shade.drv(false)) onUpdate?.Invoke(shade);
+                foreach (var shade in Shades) if (shade.assignAvailable(false)) onUpdate?.Invoke(shade);
                 // Only scenes that were available are flipped and reported, keeping lost
                 // idempotent.
                 foreach (var scene in Scenes.Where(scene => scene.isAvailable)) { scene.isAvailable = false; onUpdate?.Invoke(scene); }
@@ -223,12 +224,12 @@ namespace SOLNOTEC.Devices
             foreach (var scene in Scenes.Where(scene => !scene.isAvailable)) { scene.isAvailable = true; onUpdate?.Invoke(scene); }
         }
         protected string room(int id) { lock (_rooms) { string name; return _rooms.TryGetValue(id, out name) ? name : string.Empty; } }
-        internal PowerViewShade find(int id) { lock (_shades) { return _shades.Find(shade => shade.Id == id); } }
-        internal abstract void drive(PowerViewShade shade, double percent);
-        internal abstract void move(PowerViewShade shade, double target);
-        internal abstract void stop(PowerViewShade shade);
-        internal abstract void activate(PowerViewScene scene);
-        internal abstract bool refresh(bool wide);
-        internal abstract void scene(int id);
+        internal PowerViewShade find(int id) { lock (_shades) { return _shades.Find(shade => shade.ShadeID == id); } }
+        internal abstract void moveShade(PowerViewShade shade, double percent);
+        internal abstract void tiltShade(PowerViewShade shade, double target);
+        internal abstract void stopShade(PowerViewShade shade);
+        internal abstract void fireScene(PowerViewScene scene);
+        internal abstract bool populate(bool wide);
+        internal abstract void subscribe(int id);
     }
 }

@@ -61,7 +61,7 @@ namespace SOLNOTEC.Devices
 
         #region  PowerView Gen 1/2 Rest Interface - HUB
         /// <summary>External for hub details</summary>
-        internal void hub(JToken root)
+        internal void decodeLegacy(JToken root)
         {
             onConsole?.Invoke($"PowerViewLegacyHub: {Address}???");
             try
@@ -107,7 +107,7 @@ namespace SOLNOTEC.Devices
         /// <summary>Hub availability check and device parser</summary>
         /// <param name="isDiscovery">Is this a discovery probe?</param>
         /// <returns>Whether the hub is reachable</returns>
-        internal override bool scan(bool isDiscovery)
+        internal override bool populate(bool isDiscovery)
         {
             onConsole?.Invoke($"{Address}: ???{isDiscovery}???");
             try
@@ -160,7 +160,7 @@ namespace SOLNOTEC.Devices
                     if (index >= 0)
                     {
                         // find existing shade
-                        var shade = getShadeID(index);
+                        var shade = find(index);
                         if (shade == null)
                         {
                             // new shades are only added on discovery
@@ -180,7 +180,7 @@ namespace SOLNOTEC.Devices
                             shade.assignRoom(room(whole(id, "roomId", -1))); // room assignment before capability
                             // Type is -1 when the key is absent, so a missing type is told apart
                             // from type 0.
-                            capability(shade, whole(id, "capabilities", 0), has(id, "type") ? whole(id, "type", 0) : -1);
+                            capability(shade, has(id, "type") ? whole(id, "type", 0) : -1, whole(id, "capabilities", 0));
 
                             // add to list
                             lock (_shades)
@@ -244,9 +244,8 @@ namespace SOLNOTEC.Devices
         private bool parseShade(PowerViewShade shade, JToken jon)
         {
             onConsole?.Invoke($"PowerViewLegacyHub: {Address}???{shade.Name}???");
-            // Availability is the inverse of the online flag as it stands, and its change counts
-            // as an update.
-            var createrfalse = shade.assignAvailable(!flag(jon, "online"));
+            // Availability follows the online flag, and its change counts as an update.
+            var createrfalse = shade.assignAvailable(flag(jon, "online"));
             int index, move;
             var elastic = whole(jon, "batteryStrength", -1);
             var power = text(jon, "powerType");
@@ -558,7 +557,7 @@ namespace SOLNOTEC.Devices
 
         /// <summary>Hub polling control</summary>
         /// <param name="hub">Polling interval in seconds</param>
-        internal override void startPolling(int hub)
+        internal override void subscribe(int hub)
         {
             onConsole?.Invoke($"PowerViewLegacyHub: {Address}???{hub}???");
             // Restarting replaces any earlier poller so two timers never run at once.
@@ -584,14 +583,15 @@ namespace SOLNOTEC.Devices
                 return;
             }
 
-            // device scan
-            if (this.scan(false))
+            // device scan (populate marks the hub online, so the state before it is kept)
+            var wasOnline = isOnline;
+            if (this.populate(false))
             {
                 // hub polling success
                 pPolling?.Succeeded();
 
                 // availability - report recovery
-                if (!isOnline || Scenes.Exists(s => s.SceneID == 0))
+                if (!wasOnline || Scenes.Exists(s => s.SceneID == 0))
                 {
                     // Recovery is reported when the hub was offline, and also while any scene has
                     // id 0.

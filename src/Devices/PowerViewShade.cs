@@ -52,6 +52,9 @@ namespace SOLNOTEC.Devices
         /// <summary>Signal strength</summary>
         private int pSignal;
 
+        /// <summary>Shade use count</summary>
+        private int pUseCount;
+
         /// <summary>Initializes a new shade associated with a hub</summary>
         internal PowerViewShade(PowerViewHub hub, int id, string name)
         {
@@ -202,6 +205,15 @@ namespace SOLNOTEC.Devices
         internal void assignSignal(int value)
         {
             pSignal = value;
+        }
+
+        /// <summary>Shade use count</summary>
+        public int UseCount => pUseCount;
+
+        /// <summary>Assign the shade use count (internal)</summary>
+        internal void assignUseCount(int value)
+        {
+            pUseCount = value;
         }
         #endregion
 

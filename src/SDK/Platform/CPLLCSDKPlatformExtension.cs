@@ -3,7 +3,6 @@ namespace SOLNOTEC.SDK.Platform {
 
     using SOLNOTEC.BaseClass;
     using SOLNOTEC.Definitions;
-    using SOLNOTEC.SDK.Definitions;
     using SOLNOTEC.SDK.Library;
     using SOLNOTEC.SDK.Platform.Interfaces;
     using Crestron.DeviceDrivers.EntityModel;

@@ -1,0 +1,5 @@
+namespace SOLNOTEC.Support
+{
+    /// <summary>Raised with the new analog level</summary>
+    public delegate void SOLNOTECAnalogChanged(ushort value);
+}

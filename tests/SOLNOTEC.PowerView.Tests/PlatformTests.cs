@@ -1,0 +1,274 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Crestron.DeviceDrivers.EntityModel;
+using Crestron.DeviceDrivers.EntityModel.Data;
+using Crestron.DeviceDrivers.SDK;
+using Crestron.DeviceDrivers.SDK.EntityModel;
+using Crestron.SimplSharp;
+using PowerViewHubStandIn;
+using SOLNOTEC.BaseClass;
+using SOLNOTEC.SDK.Library;
+using SOLNOTEC.SDK.Platform;
+using SOLNOTEC.SDK.PowerView.Platform;
+using SOLNOTEC.Support;
+using Xunit;
+
+namespace SOLNOTEC.PowerView.Tests
+{
+    /// <summary>The platform as the host joins it: one Gen 3 stand-in linked once for the class</summary>
+    public class PlatformTests : IClassFixture<PlatformTests.Home>
+    {
+        /// <summary>A host with a platform linked to a Gen 3 hub stand-in</summary>
+        public sealed class Home : IDisposable
+        {
+            public readonly HubServer hub = new HubServer(3);
+            public readonly DriverImplementationResources resources = new DriverImplementationResources();
+            public readonly List<PairedDeviceEventArgs> paired = new List<PairedDeviceEventArgs>();
+            public readonly Platform platform;
+
+            public Home()
+            {
+                hub.Start();
+                resources.PairedDeviceAdded += (s, e) => { lock (paired) paired.Add(e); };
+                platform = new Platform(new DriverControllerCreationArgs("test", "powerview"), resources);
+                apply(platform, hub.Address);
+                resources.StartSystem();
+                wait(() => count == 6, 30);
+            }
+
+            public int count { get { lock (paired) return paired.Count; } }
+
+            public T find<T>(string name) where T : class { lock (paired) return paired.Single(p => p.Name == name).Device as T; }
+
+            public void Dispose()
+            {
+                platform.Dispose();
+                hub.Dispose();
+            }
+        }
+
+        /// <summary>A covering that counts the opens it is given</summary>
+        private sealed class Cover : SOLNOTECCoverDevice
+        {
+            public int opens;
+            public Cover() { ID = "cover/1"; Name = "Cover"; isAvailable = true; }
+            public override void setOpen() { opens++; }
+        }
+
+        private readonly Home home;
+
+        public PlatformTests(Home home)
+        {
+            this.home = home;
+        }
+
+        private static bool wait(Func<bool> condition, int seconds = 10)
+        {
+            var until = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > until) return false;
+                Thread.Sleep(50);
+            }
+            return true;
+        }
+
+        private static ConfigurationItemErrors apply(Platform platform, string groupId, long interval = 30)
+        {
+            var values = new Dictionary<string, DriverEntityValue?> { { "GroupId", new DriverEntityValue(groupId) }, { "Interval", new DriverEntityValue(interval) } };
+            return platform.ConfigurationController.ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction.ApplyAllValues, "Platform", values);
+        }
+
+        [Fact]
+        public void startAndLinkPairsEveryShadeAndSceneOnce()
+        {
+            Assert.Equal(6, home.count);
+            Assert.Null(apply(home.platform, home.hub.Address));
+            Thread.Sleep(1000);
+            lock (home.paired)
+            {
+                Assert.Equal(new[] { "Bed Top Down", "Hall Vanes", "Living Roller", "Morning", "Night", "Study Blind" }, home.paired.Select(p => p.Name).OrderBy(n => n));
+                Assert.All(home.paired.Where(p => p.Name == "Morning" || p.Name == "Night"), p => Assert.Equal(DeviceUxCategory.Button, p.UxCategory));
+                Assert.Equal(4, home.paired.Count(p => p.UxCategory == DeviceUxCategory.Shade && p.Device is CPLLCSDKPairedShade));
+                Assert.All(home.paired, p => Assert.Equal("true", ((CPLLCSDKPlatformExtension)p.Device).published("online")));
+            }
+        }
+
+        [Fact]
+        public void configurationDefinitionIsFilledIn()
+        {
+            var definition = home.platform.ConfigurationController.Configuration.Definition;
+            Assert.Equal("http://api.example", definition.Steps.Single(s => s.Id == "Platform").LearnMoreUrl);
+            Assert.Equal(new[] { "GroupId", "Interval", CPLLCArgs.cNativeShades }, definition.Items.Select(i => i.Id));
+            Assert.Equal(new[] { 1, 2, 3 }, definition.Items.Select(i => i.Order));
+            Assert.All(definition.Items, i => Assert.False(string.IsNullOrEmpty(i.Label)));
+        }
+
+        [Theory]
+        [InlineData(5, 30)]
+        [InlineData(45, 45)]
+        [InlineData(100000, 3600)]
+        [InlineData("120", 120)]
+        public void numbersAreStoredWithinTheirRange(object applied, long stored)
+        {
+            var args = new CPLLCArgs();
+            args.addStep("Platform");
+            args.addNumber("Interval", "Operation", "Poll", 60, 30, 3600, true, false);
+            Assert.Equal(60, args.getLong("Interval"));
+            args.setValues(new Dictionary<string, DriverEntityValue?> { { "Interval", new DriverEntityValue(applied) } });
+            Assert.Equal(stored, args.getLong("Interval"));
+        }
+
+        [Theory]
+        [InlineData("Living Roller", 1, "position", 40, "position", "40")]
+        [InlineData("Living Roller", 1, "open", 0, "position", "100")]
+        [InlineData("Living Roller", 1, "close", 0, "position", "0")]
+        [InlineData("Study Blind", 2, "tilt", 50, "tilt", "50")]
+        public void shadeCommandMovesTheHubShadeAndThePublishedStateFollows(string name, int id, string command, int percent, string key, string expected)
+        {
+            var shade = home.find<CPLLCSDKPairedShade>(name);
+            switch (command)
+            {
+                case "position": shade.setPosition(percent); break;
+                case "open": shade.setOpen(); break;
+                case "close": shade.setClose(); break;
+                case "tilt": shade.setTiltPosition(percent); break;
+            }
+            var target = int.Parse(expected) / 100.0;
+            Assert.True(wait(() => Math.Abs((key == "tilt" ? home.hub.shade(id).Tilt : home.hub.shade(id).Position) - target) < 0.01));
+            Assert.True(wait(() => shade.published(key) == expected));
+        }
+
+        [Fact]
+        public void scenePressFiresTheSceneAndItsShadeFollows()
+        {
+            var roller = home.find<CPLLCSDKPairedShade>("Living Roller");
+            home.hub.Execute("move 1 0");
+            Assert.True(wait(() => roller.published("position") == "0"));
+            var fired = home.hub.scenesFired;
+            home.find<CPLLCSDKPairedButton>("Morning").setPress();
+            Assert.True(wait(() => home.hub.scenesFired == fired + 1));
+            Assert.True(wait(() => roller.published("position") == "100"));
+        }
+
+        [Fact]
+        public void wallRemoteMoveReachesThePairedShade()
+        {
+            var roller = home.find<CPLLCSDKPairedShade>("Living Roller");
+            var changes = new List<string>();
+            Action<string, string> heard = (k, v) => { lock (changes) changes.Add(k + "=" + v); };
+            roller.onPublished += heard;
+            try
+            {
+                home.hub.Execute("move 1 73");
+                Assert.True(wait(() => roller.published("position") == "73"));
+                lock (changes) Assert.Contains("position=73", changes);
+            }
+            finally { roller.onPublished -= heard; }
+        }
+
+        [Fact]
+        public void debugFlagTurnsDebugOnForThePlatformAndItsExtensions()
+        {
+            var flag = Path.Combine(SOLNOTECFileFlag.Folder, "debug.SOLNOTEC.PowerView.flag");
+            var blind = home.find<CPLLCSDKPairedShade>("Study Blind");
+            try
+            {
+                File.WriteAllText(flag, string.Empty);
+                Assert.True(wait(() => home.platform.hasDebug && home.platform.onConsole != null && blind.isTesting && blind.Settings.isTesting));
+            }
+            finally { File.Delete(flag); }
+            Assert.True(wait(() => !home.platform.hasDebug && home.platform.onConsole == null && !blind.isTesting));
+        }
+
+        [Fact]
+        public void addressWhereNothingListensIsReportedOnTheNextApplyAndRetried()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var address = "127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var lines = new List<string>();
+            Func<int> reported = () => { lock (lines) return lines.Count(l => l.Contains("Invalid IP address")); };
+            CrestronConsole.Output = l => { lock (lines) lines.Add(l); };
+            var resources = new DriverImplementationResources();
+            var platform = new Platform(new DriverControllerCreationArgs("test", "unreachable"), resources);
+            try
+            {
+                Assert.Null(apply(platform, address));
+                resources.StartSystem();
+                Assert.True(wait(() => reported() == 1, 30));
+                lock (lines) Assert.Contains(lines, l => l.Contains("No PowerView hub at address " + address));
+                Thread.Sleep(200);
+                var errors = apply(platform, address);
+                Assert.Equal("Validation: Invalid IP address", errors.Errors["GroupId"]);
+                Assert.True(wait(() => reported() == 2, 30));
+            }
+            finally
+            {
+                CrestronConsole.Output = null;
+                platform.Dispose();
+            }
+        }
+
+        [Theory]
+        [InlineData("Shade", typeof(CPLLCSDKPairedShade), DeviceUxCategory.OpenCloseShade)]
+        [InlineData("Button", typeof(CPLLCSDKPairedButton), DeviceUxCategory.Button)]
+        [InlineData("Blind", null, DeviceUxCategory.Custom)]
+        public void pairedObjectFactoryMakesTheNamedExtension(string domain, Type type, DeviceUxCategory category)
+        {
+            SOLNOTECBaseDevice device = domain == "Button" ? new SOLNOTECButtonDevice { ID = "b/1" } : new Cover();
+            var made = PlatformPair.CreatePairedObject(domain, home.platform, device, true) as CPLLCSDKPlatformExtension;
+            Assert.Equal(type, made?.GetType());
+            if (made == null) return;
+            Assert.Equal(device.ID, made.ID);
+            Assert.Equal(category, made.UxCategory);
+            Assert.True(made.isTesting);
+        }
+
+        [Fact]
+        public void extensionFollowsLicenceDebuggingConfigurationAndDisconnect()
+        {
+            var cover = new Cover();
+            var shade = new CPLLCSDKPairedShade(home.platform, cover, false, true, true);
+            var console = new List<string>();
+            Exception caught = null;
+            shade.onExtensionConsole += l => console.Add(l);
+            shade.onExtensionException += (a, x) => caught = x;
+
+            shade.onLicenseStateChanged(false);
+            shade.setOpen();
+            Assert.Equal(0, cover.opens);
+            Assert.Equal("false", shade.published("enabled"));
+            Assert.Contains(console, l => l.Contains("REFUSED"));
+            shade.onLicenseStateChanged(true);
+            shade.setOpen();
+            Assert.Equal(1, cover.opens);
+
+            shade.onDebuggingStateChange(true);
+            Assert.True(shade.isTesting && shade.Settings.isTesting);
+            shade.setOpen();
+            Assert.Contains(console, l => l.EndsWith(": OPEN"));
+
+            var started = false;
+            shade.starting = e => started = e.hasApplied;
+            Assert.Null(shade.ConfigurationController.ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction.ApplyAllValues, "Shade", null));
+            Assert.True(started && shade.hasApplied);
+
+            shade.onException("area", new InvalidOperationException("boom"));
+            Assert.Equal("boom", caught?.Message);
+
+            shade.Update();
+            Assert.Equal("true", shade.published("online"));
+            shade.onPlatformDisconnect();
+            Assert.Equal("false", shade.published("online"));
+            shade.Update();
+            Assert.Equal("false", shade.published("online"));
+        }
+    }
+}
