@@ -25,8 +25,8 @@ namespace SOLNOTEC.Devices
             // The id is set first because ID and the fallback name below are built from it.
             assignSceneID(id);
 
-            // synthetic unique identifier
-            ID = $"{hub.Key}/{id}";
+            // synthetic unique identifier (apart from the shade of the same number)
+            ID = $"{hub.Key}/scene/{id}";
             Address = hub.Address;
             // A blank name falls back to "Scene N" so every scene has a display name.
             Name = string.IsNullOrWhiteSpace(name) ? $"Scene {id}" : name.Trim();

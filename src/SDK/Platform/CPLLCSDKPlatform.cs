@@ -36,7 +36,7 @@ namespace SOLNOTEC.SDK.Platform {
         private string _error;
 
         /// <summary>
-        /// Paired extensions by device kind and ID (a hub numbers its shades and scenes apart, so their IDs can meet)
+        /// Paired extensions by device ID
         /// </summary>
         protected readonly Dictionary<string, IPlatformExtension> extensions = new Dictionary<string, IPlatformExtension>();
 
@@ -109,21 +109,21 @@ namespace SOLNOTEC.SDK.Platform {
         }
 
         /// <summary>
-        /// True when a device of this kind with this ID is already paired
+        /// True when a device with this ID is already paired
         /// </summary>
         protected bool filterPairedDevice(SOLNOTECBaseDevice device) {
             lock (extensions)
-                return extensions.ContainsKey(key(device));
+                return extensions.ContainsKey(device.ID);
         }
 
         /// <summary>
-        /// Records the extension against the device (kind and ID), makes this platform its owner and hands it to the host
+        /// Records the extension against the device ID, makes this platform its owner and hands it to the host
         /// </summary>
         protected void establishPairedDevice(IPlatformExtension extension, SOLNOTECBaseDevice device, DeviceUxCategory uxCategory) {
             lock (extensions) {
-                if (extensions.ContainsKey(key(device)))
+                if (extensions.ContainsKey(device.ID))
                     return;
-                extensions[key(device)] = extension;
+                extensions[device.ID] = extension;
             }
             CPLLCSDKPlatformExtension paired = extension as CPLLCSDKPlatformExtension;
             if (paired != null)
@@ -134,12 +134,12 @@ namespace SOLNOTEC.SDK.Platform {
         }
 
         /// <summary>
-        /// Refreshes the extension paired with this device (kind and ID)
+        /// Refreshes the extension paired with this device
         /// </summary>
         protected void onUpdate(SOLNOTECBaseDevice device) {
             IPlatformExtension extension;
             lock (extensions) {
-                if (!extensions.TryGetValue(key(device), out extension))
+                if (!extensions.TryGetValue(device.ID, out extension))
                     return;
             }
             extension.Update();
@@ -230,10 +230,6 @@ namespace SOLNOTEC.SDK.Platform {
             hasStartedSystem = true;
             if (onConsole != null)
                 onConsole(string.Format("{0} : SYSTEM STARTED", _name));
-        }
-
-        private static string key(SOLNOTECBaseDevice device) {
-            return device.GetType().Name + "|" + device.ID;
         }
 
         private List<IPlatformExtension> snapshot() {
