@@ -38,7 +38,7 @@ namespace SOLNOTEC.PowerView.Tests
                 platform = new Platform(new DriverControllerCreationArgs("test", "powerview"), resources);
                 apply(platform, hub.Address);
                 resources.StartSystem();
-                wait(() => count == 6, 30);
+                DeviceTests.wait(() => count == 6, 30);
             }
 
             public int count { get { lock (paired) return paired.Count; } }
@@ -65,17 +65,6 @@ namespace SOLNOTEC.PowerView.Tests
         public PlatformTests(Home home)
         {
             this.home = home;
-        }
-
-        private static bool wait(Func<bool> condition, int seconds = 10)
-        {
-            var until = DateTime.UtcNow.AddSeconds(seconds);
-            while (!condition())
-            {
-                if (DateTime.UtcNow > until) return false;
-                Thread.Sleep(50);
-            }
-            return true;
         }
 
         private static ConfigurationItemErrors apply(Platform platform, string groupId, long interval = 30)
@@ -140,8 +129,8 @@ namespace SOLNOTEC.PowerView.Tests
                 case "tilt": shade.setTiltPosition(percent); break;
             }
             var target = int.Parse(expected) / 100.0;
-            Assert.True(wait(() => Math.Abs((key == "tilt" ? home.hub.shade(id).Tilt : home.hub.shade(id).Position) - target) < 0.01));
-            Assert.True(wait(() => shade.published(key) == expected));
+            Assert.True(DeviceTests.wait(() => Math.Abs((key == "tilt" ? home.hub.shade(id).Tilt : home.hub.shade(id).Position) - target) < 0.01));
+            Assert.True(DeviceTests.wait(() => shade.published(key) == expected));
         }
 
         [Fact]
@@ -149,11 +138,11 @@ namespace SOLNOTEC.PowerView.Tests
         {
             var roller = home.find<CPLLCSDKPairedShade>("Living Roller");
             home.hub.Execute("move 1 0");
-            Assert.True(wait(() => roller.published("position") == "0"));
+            Assert.True(DeviceTests.wait(() => roller.published("position") == "0"));
             var fired = home.hub.scenesFired;
             home.find<CPLLCSDKPairedButton>("Morning").setPress();
-            Assert.True(wait(() => home.hub.scenesFired == fired + 1));
-            Assert.True(wait(() => roller.published("position") == "100"));
+            Assert.True(DeviceTests.wait(() => home.hub.scenesFired == fired + 1));
+            Assert.True(DeviceTests.wait(() => roller.published("position") == "100"));
         }
 
         [Fact]
@@ -166,7 +155,7 @@ namespace SOLNOTEC.PowerView.Tests
             try
             {
                 home.hub.Execute("move 1 73");
-                Assert.True(wait(() => roller.published("position") == "73"));
+                Assert.True(DeviceTests.wait(() => roller.published("position") == "73"));
                 lock (changes) Assert.Contains("position=73", changes);
             }
             finally { roller.onPublished -= heard; }
@@ -180,10 +169,10 @@ namespace SOLNOTEC.PowerView.Tests
             try
             {
                 File.WriteAllText(flag, string.Empty);
-                Assert.True(wait(() => home.platform.hasDebug && home.platform.onConsole != null && blind.isTesting && blind.Settings.isTesting));
+                Assert.True(DeviceTests.wait(() => home.platform.hasDebug && home.platform.onConsole != null && blind.isTesting && blind.Settings.isTesting));
             }
             finally { File.Delete(flag); }
-            Assert.True(wait(() => !home.platform.hasDebug && home.platform.onConsole == null && !blind.isTesting));
+            Assert.True(DeviceTests.wait(() => !home.platform.hasDebug && home.platform.onConsole == null && !blind.isTesting));
         }
 
         [Fact]
@@ -202,12 +191,12 @@ namespace SOLNOTEC.PowerView.Tests
             {
                 Assert.Null(apply(platform, address));
                 resources.StartSystem();
-                Assert.True(wait(() => reported() == 1, 30));
+                Assert.True(DeviceTests.wait(() => reported() == 1, 30));
                 lock (lines) Assert.Contains(lines, l => l.Contains("No PowerView hub at address " + address));
                 Thread.Sleep(200);
                 var errors = apply(platform, address);
                 Assert.Equal("Validation: Invalid IP address", errors.Errors["GroupId"]);
-                Assert.True(wait(() => reported() == 2, 30));
+                Assert.True(DeviceTests.wait(() => reported() == 2, 30));
             }
             finally
             {
