@@ -67,7 +67,9 @@ namespace SOLNOTEC.PowerView.Tests
             Assert.False(File.Exists(log));
 
             File.WriteAllText(Path.Combine(dir, flag), "");
-            Assert.True(waitFor(() => debug.isOn));
+            // onChanged comes after the logger has started
+            Assert.True(waitFor(() => { lock (changes) return changes.Count == 1; }));
+            Assert.True(debug.isOn);
             debug.Log("hello log");
             Assert.Contains("hello log", File.ReadAllText(log));
             lock (printed) Assert.Contains(printed, l => l.Contains("debug mode ACTIVATED"));
