@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Starts the PowerView hub stand-in (Gen 2 or 3) and the example host linked to it, on loopback only.
-#   bash example/start.sh [2|3]
+#   bash example/start.sh [2|3] [GROUPID]     (GroupId defaults to the stand-in's address)
 # Debug output: touch user/debug.SOLNOTEC.PowerView.flag (delete it to stop).
 # A wall-remote move, from another terminal: echo "move 1 40" > /tmp/powerview-hub.in
 set -euo pipefail
@@ -18,4 +18,4 @@ hub=$!
 exec 3> "$fifo"
 trap 'kill $hub 2> /dev/null; rm -f "$fifo"' EXIT
 sleep 1
-dotnet example/PowerViewHost/bin/Debug/net10.0/PowerViewHost.dll "127.0.0.1:$port" 30
+dotnet example/PowerViewHost/bin/Debug/net10.0/PowerViewHost.dll "${2:-127.0.0.1:$port}" 30
