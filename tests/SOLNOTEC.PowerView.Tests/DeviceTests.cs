@@ -239,6 +239,9 @@ namespace SOLNOTEC.PowerView.Tests
         private static PowerViewShade newShade(PowerViewHub hub) =>
             (PowerViewShade)typeof(PowerViewShade).GetConstructors(BindingFlags.NonPublic | BindingFlags.Instance).Single().Invoke(new object[] { hub, 1, "s" });
 
+        private static PowerViewGateway newGateway() =>
+            (PowerViewGateway)typeof(PowerViewGateway).GetConstructors(BindingFlags.NonPublic | BindingFlags.Instance).Single().Invoke(new object[] { "127.0.0.1:1", null, null, null });
+
         private static object call(object target, Type type, string name, params object[] args) =>
             type.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, args);
 
@@ -296,8 +299,7 @@ namespace SOLNOTEC.PowerView.Tests
         [InlineData(66, "{'positionTilt':0.75}", 0.5, 0.0)]
         public void gatewayPositionsConvert(int type, string position, double expected, double tilt)
         {
-            var hub = (PowerViewGateway)typeof(PowerViewGateway).GetConstructors(BindingFlags.NonPublic | BindingFlags.Instance).Single()
-                .Invoke(new object[] { "127.0.0.1:1", null, null, null });
+            var hub = newGateway();
             var shade = capable(hub, type, -1);
             Assert.True((bool)call(hub, typeof(PowerViewGateway), "palpitation", shade, JToken.Parse(position)));
             Assert.Equal(expected, shade.position, 3);
@@ -326,8 +328,7 @@ namespace SOLNOTEC.PowerView.Tests
         [InlineData("{'batteryStrength':12,'powerStatus':0}", -1, false, true)]
         public void gatewayBatteryAndPowerMap(string report, int battery, bool low, bool mains)
         {
-            var hub = (PowerViewGateway)typeof(PowerViewGateway).GetConstructors(BindingFlags.NonPublic | BindingFlags.Instance).Single()
-                .Invoke(new object[] { "127.0.0.1:1", null, null, null });
+            var hub = newGateway();
             var shade = capable(hub, 6, -1);
             call(hub, typeof(PowerViewGateway), "synchroniseShade", shade, JObject.Parse(report));
             Assert.Equal((battery, low, mains), (shade.Battery, shade.isBatteryLow, shade.isMains));
