@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
-# Starts the PowerView hub stand-in (Gen 2 or 3) and the example host linked to it, on loopback only.
-#   bash example/start.sh [2|3] [GROUPID]     (GroupId defaults to the stand-in's address)
+# Starts the PowerView hub stand-in (Gen 1, 2 or 3) and the example host linked to it, on loopback only.
+#   bash example/start.sh [1|2|3] [GROUPID]     (GroupId defaults to the stand-in's address)
 # Debug output: touch user/debug.SOLNOTEC.PowerView.flag (delete it to stop).
 # A wall-remote move, from another terminal: echo "move 1 40" > /tmp/powerview-hub.in
 set -euo pipefail

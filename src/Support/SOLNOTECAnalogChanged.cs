@@ -1,5 +1,7 @@
-namespace SOLNOTEC.Support
-{
-    /// <summary>Raised with the new analog level</summary>
+namespace SOLNOTEC.Support {
+
+    /// <summary>
+    /// Raised with the new analog level
+    /// </summary>
     public delegate void SOLNOTECAnalogChanged(ushort value);
 }

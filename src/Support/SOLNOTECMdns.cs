@@ -60,7 +60,7 @@ namespace SOLNOTEC.Support {
         private Socket _socket;
 
         /// <summary>
-        /// Queries for a service type (e.g. "_powerview._tcp") and collects answers for `seconds`
+        /// Queries for a service type (e.g. "_powerview._tcp") and collects answers for the given seconds
         /// </summary>
         /// <returns>one item per instance and address, in the order the instances were seen</returns>
         public List<SOLNOTECMdnsService> Browse(string serviceType, int seconds) {
@@ -195,7 +195,7 @@ namespace SOLNOTEC.Support {
         }
 
         /// <summary>
-        /// Reads a name at `at`, following compression pointers, and moves `at` past it
+        /// Reads a name at the offset, following compression pointers, and moves the offset past it
         /// </summary>
         private static string name(byte[] p, int length, ref int at) {
             var labels = new List<string>();

@@ -6,7 +6,8 @@ namespace SOLNOTEC.Support {
 
     /// <summary>
     /// Calls onTimedout on a thread-pool thread every interval, never two at once; after a
-    /// reported failure the next call comes after a doubling back-off instead.
+    /// reported failure the next call comes after a back-off that starts at the interval and
+    /// doubles up to backoffMaximum.
     /// </summary>
     public class SOLNOTECPolling : IDisposable {
 
@@ -36,7 +37,7 @@ namespace SOLNOTEC.Support {
         private bool _disposed;
 
         /// <summary>
-        /// Starts calling onTimedout every `seconds`, the first call after one period
+        /// Starts calling onTimedout every interval of seconds, the first call after one period
         /// </summary>
         public void Start(int seconds) {
             lock (_pLock) {
@@ -68,7 +69,7 @@ namespace SOLNOTEC.Support {
         }
 
         /// <summary>
-        /// The next call comes after the back-off: 5 s, doubling on each further failure
+        /// The next call comes after the back-off: the interval, doubling on each further failure up to backoffMaximum
         /// </summary>
         public void Failed() {
             lock (_pLock) {
@@ -90,7 +91,7 @@ namespace SOLNOTEC.Support {
         /// </summary>
         internal int nextSeconds() {
             lock (_pLock) {
-                return _failures == 0 ? _seconds : Math.Min(backoffMaximum, 5 << Math.Min(_failures - 1, 16));
+                return _failures == 0 ? _seconds : Math.Max(_seconds, Math.Min(backoffMaximum, _seconds << Math.Min(_failures - 1, 16)));
             }
         }
 

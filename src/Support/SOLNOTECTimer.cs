@@ -19,7 +19,7 @@ namespace SOLNOTEC.Support {
         /// </summary>
         /// <param name="onTick">the work to run</param>
         /// <param name="seconds">delay before the call, and the period when repeating</param>
-        /// <param name="repeat">call every `seconds` instead of once</param>
+        /// <param name="repeat">call every period instead of once</param>
         /// <param name="immediate">also call once right away</param>
         public SOLNOTECTimer(Action onTick, int seconds, bool repeat, bool immediate) {
             _onTick = onTick;

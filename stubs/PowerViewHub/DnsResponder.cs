@@ -78,7 +78,7 @@ namespace PowerViewHubStandIn
             return false;
         }
 
-        /// <summary>Reads a name at `at` (following compression pointers back) and moves past it</summary>
+        /// <summary>Reads a name at the offset (following compression pointers back) and moves past it</summary>
         private static string read(byte[] b, ref int at)
         {
             var labels = new List<string>();

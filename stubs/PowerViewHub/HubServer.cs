@@ -1,5 +1,5 @@
-// Stand-in for the PowerView hub (a device), used by the tests and the example: a Gen 2 hub or a
-// Gen 3 gateway on a loopback port. It holds rooms, shades and scenes from a JSON file, answers
+// Stand-in for the PowerView hub (a device), used by the tests and the example: a Gen 1 or 2 hub
+// or a Gen 3 gateway on a loopback port. It holds rooms, shades and scenes from a JSON file, answers
 // each request the driver makes in the shape the driver reads, and moves shades instantly.
 using System;
 using System.Collections.Generic;
@@ -10,6 +10,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -28,11 +29,12 @@ namespace PowerViewHubStandIn
         private HttpListener _listener;
         private DnsResponder _dns;
         private int _scenes;
+        private int _requests;
 
         /// <summary>Loads the home (default: home.json beside the program) and picks the port</summary>
         public HubServer(int generation, string dataFile = null, bool secondary = false, string mdnsEndpoint = null, int port = 0)
         {
-            if (generation != 2 && generation != 3) throw new ArgumentException("generation is 2 or 3");
+            if (generation < 1 || generation > 3) throw new ArgumentException("generation is 1, 2 or 3");
             _generation = generation; _secondary = secondary; _mdns = mdnsEndpoint;
             _home = JsonConvert.DeserializeObject<StandInHome>(File.ReadAllText(dataFile ?? Path.Combine(AppContext.BaseDirectory, "home.json")));
             Port = port > 0 ? port : freePort();
@@ -46,6 +48,9 @@ namespace PowerViewHubStandIn
 
         /// <summary>Number of scene activations</summary>
         public int scenesFired { get { lock (_lock) return _scenes; } }
+
+        /// <summary>Number of HTTP requests answered</summary>
+        public int requests => Volatile.Read(ref _requests);
 
         /// <summary>The live state of a shade, null when there is none with that id</summary>
         public StandInShade shade(int id) { lock (_lock) return _home.Shades.Find(s => s.Id == id); }
@@ -134,6 +139,7 @@ namespace PowerViewHubStandIn
             try
             {
                 var request = context.Request;
+                Interlocked.Increment(ref _requests);
                 var path = request.Url.AbsolutePath.Trim('/').ToLowerInvariant();
                 var body = request.HasEntityBody ? new StreamReader(request.InputStream).ReadToEnd() : string.Empty;
                 if (_generation == 3 && request.HttpMethod == "GET" && path == "home/events") { openStream(context.Response); return; }
@@ -152,7 +158,7 @@ namespace PowerViewHubStandIn
             catch (Exception) { try { context.Response.Abort(); } catch (Exception) { } }
         }
 
-        /// <summary>Gen 1/2 REST paths; null means not found</summary>
+        /// <summary>Gen 1/2 REST paths (Gen 1 reports no hubRevision); null means not found</summary>
         private JToken legacy(string method, string path, string body)
         {
             var part = path.Split('/');
@@ -165,7 +171,7 @@ namespace PowerViewHubStandIn
                     {
                         ["_hubDeviceName"] = base64(name), ["_hubSerialNumber"] = serial,
                         ["hubMacAddress"] = $"00:26:74:02:{Port >> 8:x2}:{Port & 255:x2}",
-                        ["roomData"] = new JObject { ["hubRevision"] = new JObject { ["major"] = 2, ["sub"] = 0, ["minor"] = 395 } }
+                        ["roomData"] = _generation == 1 ? new JObject() : new JObject { ["hubRevision"] = new JObject { ["major"] = 2, ["sub"] = 0, ["minor"] = 395 } }
                     }
                 };
             if (method == "GET" && path == "rooms")

@@ -5,7 +5,7 @@ using System.Threading;
 
 namespace PowerViewHubStandIn
 {
-    /// <summary>dotnet run --project stubs/PowerViewHub -- --gen 2|3 [--port N] [--data file.json] [--secondary] [--mdns 127.255.255.255:5354]</summary>
+    /// <summary>dotnet run --project stubs/PowerViewHub -- --gen 1|2|3 [--port N] [--data file.json] [--secondary] [--mdns 127.255.255.255:5354]</summary>
     internal static class Program
     {
         private static int Main(string[] args)
@@ -22,7 +22,7 @@ namespace PowerViewHubStandIn
                     case "--secondary": secondary = true; break;
                     case "--mdns": mdns = args[++i]; break;
                     default:
-                        Console.Error.WriteLine("usage: PowerViewHub --gen 2|3 [--port N] [--data file.json] [--secondary] [--mdns 127.255.255.255:PORT]");
+                        Console.Error.WriteLine("usage: PowerViewHub --gen 1|2|3 [--port N] [--data file.json] [--secondary] [--mdns 127.255.255.255:PORT]");
                         return 2;
                 }
             using (var hub = new HubServer(generation, data, secondary, mdns, port))

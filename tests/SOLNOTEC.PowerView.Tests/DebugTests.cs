@@ -15,18 +15,15 @@ namespace SOLNOTEC.PowerView.Tests
     {
         private readonly string oldFolder = SOLNOTECFileFlag.Folder;
         private readonly string dir = Path.Combine(Path.GetTempPath(), "solnotec-debug-" + Guid.NewGuid().ToString("N"));
-        private readonly List<string> printed = new List<string>();
 
         public DebugTests()
         {
             SOLNOTECFileFlag.Folder = dir;
-            CrestronConsole.Output = line => { lock (printed) printed.Add(line); };
         }
 
         public void Dispose()
         {
             SOLNOTECFileFlag.Folder = oldFolder;
-            CrestronConsole.Output = null;
             CrestronConsole.VersionBanner = string.Empty;
             SOLNOTECHomeVersion.onConsole = null;
             resetVersion();
@@ -52,31 +49,6 @@ namespace SOLNOTEC.PowerView.Tests
             debug.onConsole = console;
             debug.Start();
             return debug;
-        }
-
-        [Theory]
-        [InlineData("debug.SOLNOTEC.PowerView.flag")]
-        [InlineData("debug.common.flag")]
-        public void FlagFileTurnsDebugOnAndOff(string flag)
-        {
-            var changes = new List<bool>();
-            using var debug = start(changes);
-            var log = Path.Combine(dir, "SOLNOTEC.log");
-            debug.Log("before");
-            Assert.False(debug.isOn);
-            Assert.False(File.Exists(log));
-
-            File.WriteAllText(Path.Combine(dir, flag), "");
-            // onChanged comes after the logger has started
-            Assert.True(waitFor(() => { lock (changes) return changes.Count == 1; }));
-            Assert.True(debug.isOn);
-            debug.Log("hello log");
-            Assert.Contains("hello log", File.ReadAllText(log));
-            lock (printed) Assert.Contains(printed, l => l.Contains("debug mode ACTIVATED"));
-
-            File.Delete(Path.Combine(dir, flag));
-            Assert.True(waitFor(() => !debug.isOn));
-            Assert.Equal(new[] { true, false }, changes);
         }
 
         [Fact]

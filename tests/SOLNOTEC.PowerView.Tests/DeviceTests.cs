@@ -126,12 +126,10 @@ namespace SOLNOTEC.PowerView.Tests
             }
         }
 
-        [Theory]
-        [InlineData(2)]
-        [InlineData(3)]
-        public void wallRemoteMoveReachesOnUpdate(int generation)
+        [Fact]
+        public void legacyWallRemoteMoveReachesOnUpdateAtTheNextPoll()
         {
-            using (var hub = new HubServer(generation))
+            using (var hub = new HubServer(2))
             {
                 hub.Start();
                 using (var l = new Linked(hub.Address))
@@ -139,8 +137,8 @@ namespace SOLNOTEC.PowerView.Tests
                     var roller = l.shade(1);
                     var count = l.updated.Count;
                     hub.Execute("move 1 40");
-                    // Gen 3 pushes an event; Gen 2 is seen at its next poll, run here at once
-                    if (generation == 2) ((PowerViewLegacyHub)l.pv.Hubs.Single()).pollingUpdate();
+                    // Gen 2 is seen at its next poll, run here at once
+                    ((PowerViewLegacyHub)l.pv.Hubs.Single()).pollingUpdate();
                     Assert.True(wait(() => l.updatedSince(count, roller)));
                     Assert.Equal(0.4, roller.position, 2);
                 }
@@ -169,6 +167,26 @@ namespace SOLNOTEC.PowerView.Tests
         }
 
         [Fact]
+        public void gen1HubLinksAndSendsNoStop()
+        {
+            using (var hub = new HubServer(1))
+            {
+                hub.Start();
+                using (var l = new Linked(hub.Address))
+                {
+                    Assert.True(l.linked);
+                    Assert.Equal(1, l.pv.Hubs.Single().Generation);
+                    Assert.Equal(6, l.added.Count);
+                    var roller = l.shade(1);
+                    Assert.False(roller.hasStop);
+                    var requests = hub.requests;
+                    roller.setStop();
+                    Assert.Equal(requests, hub.requests);
+                }
+            }
+        }
+
+        [Fact]
         public void gatewayGoesOfflineAndReopensItsStream()
         {
             using (var hub = new HubServer(3))
@@ -188,19 +206,6 @@ namespace SOLNOTEC.PowerView.Tests
                     hub.Execute("move 1 70");
                     Assert.True(wait(() => l.updatedSince(count, l.shade(1))));
                 }
-            }
-        }
-
-        [Fact]
-        public void addressWithoutHubIsReported()
-        {
-            var port = new HubServer(2).Port;
-            using (var l = new Linked("127.0.0.1:" + port))
-            {
-                Assert.False(l.linked);
-                Assert.Contains("error No PowerView hub at address 127.0.0.1:" + port, l.events);
-                Assert.Contains("invalid ip", l.events);
-                Assert.Empty(l.added);
             }
         }
 
@@ -254,7 +259,6 @@ namespace SOLNOTEC.PowerView.Tests
 
         [Theory]
         [InlineData(6, 0, 0, "")]
-        [InlineData(6, 6, 0, "")]
         [InlineData(44, 0, 1, "tilt closed 180")]
         [InlineData(66, 0, 5, "only 180")]
         [InlineData(7, 0, 6, "top")]

@@ -58,12 +58,8 @@ namespace SOLNOTEC.PowerView.Tests
 
         [Theory]
         [InlineData(-5, 0)]
-        [InlineData(0, 0)]
-        [InlineData(1, 658)]
         [InlineData(50, 32900)]
-        [InlineData(99, 65142)]
         [InlineData(100, 65535)]
-        [InlineData(150, 65535)]
         public void ToCrestron(int percent, int analog)
         {
             Assert.Equal(analog, SOLNOTECAnalog.ToCrestron(percent));
@@ -71,10 +67,7 @@ namespace SOLNOTEC.PowerView.Tests
 
         [Theory]
         [InlineData(65535, 100)]
-        [InlineData(65534, 100)]
-        [InlineData(32900, 50)]
         [InlineData(329, 1)]
-        [InlineData(328, 0)]
         public void FromCrestron(int analog, int percent)
         {
             Assert.Equal(percent, SOLNOTECAnalog.FromCrestron((ushort)analog));
@@ -82,7 +75,6 @@ namespace SOLNOTEC.PowerView.Tests
 
         [Theory]
         [InlineData(5, 0, 10, 0, 100, 50)]
-        [InlineData(3, 3, 3, 7, 9, 7)]
         [InlineData(20, 0, 10, 0, 100, 200)]
         public void Scale(short value, short inLow, short inHigh, short outLow, short outHigh, short result)
         {

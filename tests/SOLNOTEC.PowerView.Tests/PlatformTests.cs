@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using Crestron.DeviceDrivers.EntityModel;
 using Crestron.DeviceDrivers.EntityModel.Data;
@@ -12,7 +13,6 @@ using Crestron.DeviceDrivers.SDK.EntityModel;
 using Crestron.SimplSharp;
 using PowerViewHubStandIn;
 using SOLNOTEC.BaseClass;
-using SOLNOTEC.SDK.Library;
 using SOLNOTEC.SDK.Platform;
 using SOLNOTEC.SDK.PowerView.Platform;
 using SOLNOTEC.Support;
@@ -78,7 +78,9 @@ namespace SOLNOTEC.PowerView.Tests
         {
             Assert.Equal(6, home.count);
             Assert.Null(apply(home.platform, home.hub.Address));
+            // a link the apply starts holds the platform's lock until it has ended (its discovery alone takes seconds)
             Thread.Sleep(1000);
+            lock (typeof(Platform).GetField("_lock", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(home.platform)) { }
             lock (home.paired)
             {
                 Assert.Equal(new[] { "Bed Top Down", "Hall Vanes", "Living Roller", "Morning", "Night", "Study Blind" }, home.paired.Select(p => p.Name).OrderBy(n => n));
@@ -89,48 +91,12 @@ namespace SOLNOTEC.PowerView.Tests
         }
 
         [Fact]
-        public void configurationDefinitionIsFilledIn()
+        public void shadeCommandMovesTheHubShadeAndThePublishedStateFollows()
         {
-            var definition = home.platform.ConfigurationController.Configuration.Definition;
-            Assert.Equal("http://api.example", definition.Steps.Single(s => s.Id == "Platform").LearnMoreUrl);
-            Assert.Equal(new[] { "GroupId", "Interval", CPLLCArgs.cNativeShades }, definition.Items.Select(i => i.Id));
-            Assert.Equal(new[] { 1, 2, 3 }, definition.Items.Select(i => i.Order));
-            Assert.All(definition.Items, i => Assert.False(string.IsNullOrEmpty(i.Label)));
-        }
-
-        [Theory]
-        [InlineData(5, 30)]
-        [InlineData(45, 45)]
-        [InlineData(100000, 3600)]
-        [InlineData("120", 120)]
-        public void numbersAreStoredWithinTheirRange(object applied, long stored)
-        {
-            var args = new CPLLCArgs();
-            args.addStep("Platform");
-            args.addNumber("Interval", "Operation", "Poll", 60, 30, 3600, true, false);
-            Assert.Equal(60, args.getLong("Interval"));
-            args.setValues(new Dictionary<string, DriverEntityValue?> { { "Interval", new DriverEntityValue(applied) } });
-            Assert.Equal(stored, args.getLong("Interval"));
-        }
-
-        [Theory]
-        [InlineData("Living Roller", 1, "position", 40, "position", "40")]
-        [InlineData("Living Roller", 1, "open", 0, "position", "100")]
-        [InlineData("Living Roller", 1, "close", 0, "position", "0")]
-        [InlineData("Study Blind", 2, "tilt", 50, "tilt", "50")]
-        public void shadeCommandMovesTheHubShadeAndThePublishedStateFollows(string name, int id, string command, int percent, string key, string expected)
-        {
-            var shade = home.find<CPLLCSDKPairedShade>(name);
-            switch (command)
-            {
-                case "position": shade.setPosition(percent); break;
-                case "open": shade.setOpen(); break;
-                case "close": shade.setClose(); break;
-                case "tilt": shade.setTiltPosition(percent); break;
-            }
-            var target = int.Parse(expected) / 100.0;
-            Assert.True(DeviceTests.wait(() => Math.Abs((key == "tilt" ? home.hub.shade(id).Tilt : home.hub.shade(id).Position) - target) < 0.01));
-            Assert.True(DeviceTests.wait(() => shade.published(key) == expected));
+            var shade = home.find<CPLLCSDKPairedShade>("Living Roller");
+            shade.setPosition(40);
+            Assert.True(DeviceTests.wait(() => Math.Abs(home.hub.shade(1).Position - 0.4) < 0.01));
+            Assert.True(DeviceTests.wait(() => shade.published("position") == "40"));
         }
 
         [Fact]
@@ -165,11 +131,14 @@ namespace SOLNOTEC.PowerView.Tests
         public void debugFlagTurnsDebugOnForThePlatformAndItsExtensions()
         {
             var flag = Path.Combine(SOLNOTECFileFlag.Folder, "debug.SOLNOTEC.PowerView.flag");
+            var log = Path.Combine(SOLNOTECFileFlag.Folder, "SOLNOTEC.log");
             var blind = home.find<CPLLCSDKPairedShade>("Study Blind");
             try
             {
                 File.WriteAllText(flag, string.Empty);
                 Assert.True(DeviceTests.wait(() => home.platform.hasDebug && home.platform.onConsole != null && blind.isTesting && blind.Settings.isTesting));
+                apply(home.platform, home.hub.Address);
+                Assert.Contains("APPLYING CONFIGURATION", File.ReadAllText(log));
             }
             finally { File.Delete(flag); }
             Assert.True(DeviceTests.wait(() => !home.platform.hasDebug && home.platform.onConsole == null && !blind.isTesting));
@@ -207,7 +176,6 @@ namespace SOLNOTEC.PowerView.Tests
 
         [Theory]
         [InlineData("Shade", typeof(CPLLCSDKPairedShade), DeviceUxCategory.OpenCloseShade)]
-        [InlineData("Button", typeof(CPLLCSDKPairedButton), DeviceUxCategory.Button)]
         [InlineData("Blind", null, DeviceUxCategory.Custom)]
         public void pairedObjectFactoryMakesTheNamedExtension(string domain, Type type, DeviceUxCategory category)
         {

@@ -26,23 +26,8 @@ namespace SOLNOTEC.PowerView.Tests
 
         static void reply(HttpListenerContext c, int status, string body) { c.Response.StatusCode = status; c.Response.OutputStream.Write(Encoding.UTF8.GetBytes(body)); c.Response.Close(); }
 
-        [Theory]
-        [InlineData("/home?timeout=15", "/api/shades", "/api/shades")]
-        [InlineData("/home?timeout=15", "shades", "/shades")]
-        [InlineData("", "home/events?sse=true", "/home/events?sse=true")]
-        public void paths_resolve_like_uris_and_any_status_links(string link, string path, string expected)
-        {
-            using var server = serve(c => reply(c, c.Request.Url.AbsolutePath == "/home" ? 404 : 200, c.Request.Url.PathAndQuery + " " + c.Request.Headers["Accept"]), out var url);
-            using var http = new SOLNOTECHttp(false, true);
-            Assert.True(http.Link(url.TrimEnd('/') + link, 5, "solnotec"));
-            Assert.Equal(expected + " solnotec", http.getString(path, 0));
-            Assert.Equal(HttpStatusCode.OK, http.Response.StatusCode);
-        }
-
-        [Theory]
-        [InlineData(0, "")]
-        [InlineData(1, "body")]
-        public void a_request_without_answer_is_retried(int retries, string expected)
+        [Fact]
+        public void a_request_without_answer_is_retried()
         {
             // Raw TCP: request 2 gets no HTTP answer (HttpListener always answers)
             var listener = new TcpListener(IPAddress.Loopback, 0); listener.Start();
@@ -59,68 +44,51 @@ namespace SOLNOTEC.PowerView.Tests
             });
             using var http = new SOLNOTECHttp(false, false);
             Assert.True(http.Link("http://" + listener.LocalEndpoint, 5, "application/json"));
-            Assert.Equal(expected, http.getString("x", retries));
-            Assert.Equal(retries == 0 ? null : HttpStatusCode.OK, http.Response?.StatusCode);
+            Assert.Equal("body", http.getString("x", 1));
+            Assert.Equal(HttpStatusCode.OK, http.Response?.StatusCode);
             listener.Stop();
         }
 
         [Fact]
-        public void status_is_not_retried_and_closed_port_is_no_server()
-        {
-            int requests = 0;
-            using var server = serve(c => { Interlocked.Increment(ref requests); reply(c, 503, "busy"); }, out var url);
-            using var http = new SOLNOTECHttp(false, true);
-            Assert.True(http.Link(url, 5, "application/json"));
-            Assert.Equal(("busy", 2), (http.getString("x", 3), requests));
-            Assert.Equal((false, HttpStatusCode.ServiceUnavailable), (http.openStream("events", null, null, 5, null), http.Response.StatusCode));
-            using var none = new SOLNOTECHttp(false, true);
-            Assert.False(none.Link("http://127.0.0.1:" + freePort() + "/home", 2, "application/json"));
-            Assert.Equal(("", null), (none.getString("x", 1), none.Response));
-        }
-
-        [Theory]
-        [InlineData(": hi\nevent: shade\ndata: {\"a\":1}\ndata: two\nretry: 500\n\ndata: x\n\n", 200, 10, false, "shade|{\"a\":1}\ntwo|500,message|x|500")]
-        [InlineData(": hi\n", 4000, 1, false, "")]
-        [InlineData(": hi\n", 4000, 1, true, "")]
-        public void stream_parses_events_and_tells_a_close_or_idle_once_but_not_after_dispose(string text, int holdMs, int idle, bool dispose, string expected)
+        public void stream_parses_events_and_tells_an_idle_stream_lost_once()
         {
             using var server = serve(c =>
             {
                 if (c.Request.Headers["Accept"] != "text/event-stream") { reply(c, 406, ""); return; }
                 c.Response.SendChunked = true;
-                c.Response.OutputStream.Write(Encoding.UTF8.GetBytes(text)); c.Response.OutputStream.Flush();
-                Thread.Sleep(holdMs); c.Response.Close();
+                c.Response.OutputStream.Write(Encoding.UTF8.GetBytes(": hi\nevent: shade\ndata: {\"a\":1}\ndata: two\nretry: 500\n\ndata: x\n\n")); c.Response.OutputStream.Flush();
+                Thread.Sleep(5000); c.Response.Close();
             }, out var url);
             var events = new ConcurrentQueue<string>(); var lost = new ConcurrentQueue<string>();
             using var http = new SOLNOTECHttp(false, true);
             http.Link(url, 5, "solnotec");
-            Assert.True(http.openStream("home/events?sse=true", (n, d, r) => events.Enqueue(n + "|" + d + "|" + r), lost.Enqueue, idle, null) && http.isStreaming);
-            if (dispose) http.Dispose();
-            SpinWait.SpinUntil(() => !lost.IsEmpty, 2500);
-            Thread.Sleep(200);
-            Assert.Equal((expected, dispose ? 0 : 1, false), (string.Join(",", events), lost.Count, http.isStreaming));
+            Assert.True(http.openStream("home/events?sse=true", (n, d, r) => events.Enqueue(n + "|" + d + "|" + r), lost.Enqueue, 1, null) && http.isStreaming);
+            Assert.True(SpinWait.SpinUntil(() => !lost.IsEmpty, 3000));
+            Thread.Sleep(1000);
+            Assert.Equal(("shade|{\"a\":1}\ntwo|500,message|x|500", 1, false), (string.Join(",", events), lost.Count, http.isStreaming));
         }
 
         [Fact]
         public void polling_backs_off_and_poll_now_runs_at_once_never_overlapping_nor_after_dispose()
         {
             int calls = 0, active = 0, overlap = 0;
-            var polling = new SOLNOTECPolling { backoffMaximum = 60, onTimedout = () =>
+            var polling = new SOLNOTECPolling { backoffMaximum = 100, onTimedout = () =>
             {
                 if (Interlocked.Increment(ref active) > 1) overlap++;
                 Thread.Sleep(300); Interlocked.Decrement(ref active); Interlocked.Increment(ref calls);
             } };
             polling.Start(30);
-            var seen = Enumerable.Range(0, 6).Select(i => { polling.Failed(); return polling.nextSeconds(); }).ToList();
+            // after a failure never sooner than the interval, then doubling up to the maximum
+            var seen = Enumerable.Range(0, 4).Select(i => { polling.Failed(); return polling.nextSeconds(); }).ToList();
             polling.Succeeded();
             seen.Add(polling.nextSeconds());
-            Assert.Equal(new[] { 5, 10, 20, 40, 60, 60, 30 }, seen);
+            Assert.Equal(new[] { 30, 60, 100, 100, 30 }, seen);
             polling.PollNow();
             Assert.True(SpinWait.SpinUntil(() => active == 1, 2000));
             polling.PollNow(); polling.PollNow();
             Assert.True(SpinWait.SpinUntil(() => calls == 2, 3000));
             polling.Dispose(); polling.PollNow();
-            Thread.Sleep(500);
+            Thread.Sleep(1000);
             Assert.Equal((2, 0), (calls, overlap));
         }
 

@@ -117,7 +117,7 @@ namespace SOLNOTEC.SDK.Platform {
         }
 
         /// <summary>
-        /// Records the extension against the device ID, makes this platform its owner and hands it to the host
+        /// Records the extension against the device ID and hands it to the host
         /// </summary>
         protected void establishPairedDevice(IPlatformExtension extension, SOLNOTECBaseDevice device, DeviceUxCategory uxCategory) {
             lock (extensions) {
@@ -125,9 +125,6 @@ namespace SOLNOTEC.SDK.Platform {
                     return;
                 extensions[device.ID] = extension;
             }
-            CPLLCSDKPlatformExtension paired = extension as CPLLCSDKPlatformExtension;
-            if (paired != null)
-                paired.owner = this;
             if (onConsole != null)
                 onConsole(string.Format("{0} : PAIRED | device={1}:{2}, category={3}", _name, device.ID, device.Name, uxCategory));
             _resources.AddPairedDevice(device.ID, device.Name, extension, uxCategory);
