@@ -74,6 +74,8 @@ namespace SOLNOTEC.PowerView.Tests
                 step();
                 Assert.True(waitFor(() => Volatile.Read(ref evaluations) > before));
             }
+            // the count tells an evaluation has begun; the change is reported after isOn is set
+            Assert.True(waitFor(() => { lock (changes) return changes.Count == 2; }));
             Assert.False(debug.isOn);
             Assert.Equal(new[] { true, false }, changes);
         }
