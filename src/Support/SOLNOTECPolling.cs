@@ -6,8 +6,8 @@ namespace SOLNOTEC.Support {
 
     /// <summary>
     /// Calls onTimedout on a thread-pool thread every interval, never two at once; after a
-    /// reported failure the next call comes after a back-off that starts at the interval and
-    /// doubles up to backoffMaximum.
+    /// reported failure the next call comes after a back-off: the interval, doubling on each
+    /// further failure, never more than backoffMaximum.
     /// </summary>
     public class SOLNOTECPolling : IDisposable {
 
@@ -69,7 +69,7 @@ namespace SOLNOTEC.Support {
         }
 
         /// <summary>
-        /// The next call comes after the back-off: the interval, doubling on each further failure up to backoffMaximum
+        /// The next call comes after the back-off: the interval, doubling on each further failure, never more than backoffMaximum
         /// </summary>
         public void Failed() {
             lock (_pLock) {
@@ -91,7 +91,7 @@ namespace SOLNOTEC.Support {
         /// </summary>
         internal int nextSeconds() {
             lock (_pLock) {
-                return _failures == 0 ? _seconds : Math.Max(_seconds, Math.Min(backoffMaximum, _seconds << Math.Min(_failures - 1, 16)));
+                return _failures == 0 ? _seconds : Math.Min(backoffMaximum, _seconds << Math.Min(_failures - 1, 16));
             }
         }
 

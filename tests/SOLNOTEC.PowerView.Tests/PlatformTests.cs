@@ -39,6 +39,14 @@ namespace SOLNOTEC.PowerView.Tests
                 apply(platform, hub.Address);
                 resources.StartSystem();
                 DeviceTests.wait(() => count == 6, 30);
+                // pairing ends inside the link, before the event stream opens
+                linked();
+            }
+
+            /// <summary>Waits until a running link has ended: the link holds the platform's lock throughout</summary>
+            public void linked()
+            {
+                lock (typeof(Platform).GetField("_lock", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(platform)) { }
             }
 
             public int count { get { lock (paired) return paired.Count; } }
@@ -80,7 +88,7 @@ namespace SOLNOTEC.PowerView.Tests
             Assert.Null(apply(home.platform, home.hub.Address));
             // a link the apply starts holds the platform's lock until it has ended (its discovery alone takes seconds)
             Thread.Sleep(1000);
-            lock (typeof(Platform).GetField("_lock", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(home.platform)) { }
+            home.linked();
             lock (home.paired)
             {
                 Assert.Equal(new[] { "Bed Top Down", "Hall Vanes", "Living Roller", "Morning", "Night", "Study Blind" }, home.paired.Select(p => p.Name).OrderBy(n => n));

@@ -78,11 +78,17 @@ namespace SOLNOTEC.PowerView.Tests
                 Thread.Sleep(300); Interlocked.Decrement(ref active); Interlocked.Increment(ref calls);
             } };
             polling.Start(30);
-            // after a failure never sooner than the interval, then doubling up to the maximum
+            // after a failure the interval, then doubling, never more than the maximum
             var seen = Enumerable.Range(0, 4).Select(i => { polling.Failed(); return polling.nextSeconds(); }).ToList();
             polling.Succeeded();
             seen.Add(polling.nextSeconds());
             Assert.Equal(new[] { 30, 60, 100, 100, 30 }, seen);
+            using (var reread = new SOLNOTECPolling { backoffMaximum = 60 })
+            {
+                reread.Start(600);
+                reread.Failed();
+                Assert.Equal(60, reread.nextSeconds());
+            }
             polling.PollNow();
             Assert.True(SpinWait.SpinUntil(() => active == 1, 2000));
             polling.PollNow(); polling.PollNow();
