@@ -178,6 +178,10 @@ namespace SOLNOTEC.Devices
                 if(andAdd && get("scenes?excludeHiddenScenes=false", out _, 2) is JArray scenes)
                     foreach(var s in scenes)
                     {
+                        // A scene already held is not added again by a later discovery.
+                        if(Scenes.Exists(x => x.SceneID == whole(s, "id", 0)))
+                            continue;
+                        
                         var b           = new PowerViewScene(this, whole(s, "id", 0), name(s));
                         
                         // A room is given only when a scene belongs to exactly one room. The id
@@ -422,7 +426,7 @@ namespace SOLNOTEC.Devices
             _reread?.Dispose();
             
             _reread             = new SOLNOTECPolling() { onConsole = onConsole, onException = onException, onTimedout = Resolve, backoffMaximum = 60 };
-            _reread.Start(cRereadSeconds);
+            _reread.Start(rereadSeconds);
         }
         
         private void Resolve()
@@ -568,7 +572,9 @@ namespace SOLNOTEC.Devices
                         break;
                     
                     case "jogCompleted":
-                        changed     = palpitation(b, j["data"]);
+                        // A completed jog ends the jog even when no stopped event follows.
+                        lock(_jogging)  _jogging.Remove(b.ShadeID);
+                        changed     = b.assignAvailable(true) | palpitation(b, j["data"]);
                         break;
                     
                     case "stopped":

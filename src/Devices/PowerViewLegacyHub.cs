@@ -201,13 +201,17 @@ namespace SOLNOTEC.Devices
                 // scenes (only on discovery)
                 if (isDiscovery)
                 {
-                    // Scenes are added on every discovery without a duplicate check, so each
-                    // discovery appends them again.
+                    // Scenes are added on discovery; a scene already held is not added again.
                     var scene = get("scenes", out createrVoid, 2)?["sceneData"] as JArray;
                     if (scene != null)
                     {
                         foreach (var id in scene)
                         {
+                            if (Scenes.Exists(s => s.SceneID == whole(id, "id", 0)))
+                            {
+                                continue;
+                            }
+
                             // A scene without an id gets 0, and pollingUpdate looks for that id.
                             var p = new PowerViewScene(this, whole(id, "id", 0), decode(text(id, "name")));
                             p.assignRoom(room(whole(id, "roomId", -1)));
@@ -374,10 +378,10 @@ namespace SOLNOTEC.Devices
         private string motion(int type, int targetx, int tilt, int value)
         {
             // tile string
-            var _tilt = tilt == 0 ? string.Empty : $"&tiltType={tilt}&tilt={value}";
-            // This is a query-style fragment that sendShade places inside the JSON body as it
-            // stands.
-            return $"&motion=custom&type={type}&targetPos={targetx}{_tilt}";
+            var _tilt = tilt == 0 ? string.Empty : $",\"posKind2\":{tilt},\"position2\":{value}";
+            // The positions object, in the shape the hub reports, that sendShade places inside the
+            // JSON body.
+            return $",\"positions\":{{\"posKind1\":{type},\"position1\":{targetx}{_tilt}}}";
         }
 
         /// <summary>Shade motion commands the controller over its REST interface</summary>
@@ -503,7 +507,7 @@ namespace SOLNOTEC.Devices
             try
             {
                 // send stop command
-                if (!sendShade(shade, "&motion=refresh"))
+                if (!sendShade(shade, ",\"motion\":\"refresh\""))
                 {
                     return;
                 }

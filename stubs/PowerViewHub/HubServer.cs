@@ -9,7 +9,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -259,19 +258,19 @@ namespace PowerViewHubStandIn
         private static string base64(string text) => Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
 
         /// <summary>
-        /// Reads the Gen 2 motion body, {"shade":{"id":N&amp;motion=custom&amp;type=T&amp;targetPos=V...}}:
-        /// type 1 moves the rail (with tiltType/tilt the vanes too), 2 and 3 the vanes; refresh is stop.
+        /// Reads the Gen 2 motion body, {"shade":{"id":N,"positions":{"posKind1":K,"position1":V...}}}:
+        /// kind 1 moves the rail (with posKind2/position2 the vanes too), 2 and 3 the vanes; motion refresh is stop.
         /// </summary>
         private void motion(StandInShade s, string body)
         {
-            var field = new Dictionary<string, string>();
-            foreach (Match m in Regex.Matches(body, @"(\w+)=(\w+)")) field[m.Groups[1].Value] = m.Groups[2].Value;
-            if (field["motion"] == "refresh") return;
-            if (field["motion"] != "custom") throw new FormatException("motion " + field["motion"]);
-            var target = int.Parse(field["targetPos"], CultureInfo.InvariantCulture);
-            if (field["type"] == "1") move(s, target / 65535.0, field.ContainsKey("tiltType") ? int.Parse(field["tilt"], CultureInfo.InvariantCulture) / 32767.0 : default(double?));
-            else if (field["type"] == "2" || field["type"] == "3") move(s, null, target / 32767.0);
-            else throw new FormatException("type " + field["type"]);
+            var shade = JObject.Parse(body)["shade"];
+            if ((string)shade["motion"] == "refresh") return;
+            var p = shade["positions"] ?? throw new FormatException("no positions");
+            var kind = (int)p["posKind1"];
+            var target = (int)p["position1"];
+            if (kind == 1) move(s, target / 65535.0, p["posKind2"] != null ? (int)p["position2"] / 32767.0 : default(double?));
+            else if (kind == 2 || kind == 3) move(s, null, target / 32767.0);
+            else throw new FormatException("posKind1 " + kind);
         }
 
         /// <summary>Moves each member of a scene to its position</summary>

@@ -310,6 +310,20 @@ namespace SOLNOTEC.PowerView.Tests
             Assert.Equal(tilt, shade.tilt, 3);
         }
 
+        [Fact]
+        public void gatewayJogCompletedWithoutStoppedEndsTheJog()
+        {
+            var hub = newGateway();
+            var shade = capable(hub, 6, -1);
+            ((List<PowerViewShade>)typeof(PowerViewHub).GetField("_shades", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(hub)).Add(shade);
+            call(hub, typeof(PowerViewGateway), "onEvent", "message", "{'type':'jogStarted','id':1}", null);
+            Assert.False(shade.isAvailable);
+            call(hub, typeof(PowerViewGateway), "onEvent", "message", "{'type':'jogCompleted','id':1,'data':{'primaryPosition':0.5}}", null);
+            // the next re-read no longer holds the shade as jogging
+            call(hub, typeof(PowerViewGateway), "synchroniseShade", shade, JObject.Parse("{'position':{'primaryPosition':0.5}}"));
+            Assert.True(shade.isAvailable);
+        }
+
         [Theory]
         [InlineData("{'batteryStrength':90,'batteryKind':2}", 50, false, false)]
         [InlineData("{'batteryStrength':200,'batteryKind':1}", 100, true, false)]
