@@ -272,9 +272,9 @@ namespace SOLNOTEC.Support {
                 return 100;
             }
             else {
-                // Rounds to the nearest percent: 32900 gives 50, 329 gives 1, 328 gives 0; 65535
-                // alone maps to 100.
-                return (ushort)((float)percentage / 658 + 0.5F);
+                // Rounds to the nearest percent: 32900 gives 50, 329 gives 1, 328 gives 0; values
+                // below 65535 stop at 99, so 65535 alone maps to 100.
+                return (ushort)Math.Min(99F, (float)percentage / 658 + 0.5F);
             }
         }
 
