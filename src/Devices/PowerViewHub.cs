@@ -30,7 +30,7 @@ namespace SOLNOTEC.Devices
         public Action<SOLNOTECBaseDevice> onUpdate;
         protected SOLNOTECHttp _client;
         protected bool _closing;
-        static readonly Dictionary<int, int[]> abf = new Dictionary<int, int[]> { { 0, new[] { 1, 4, 5, 6, 10, 19, 31, 32, 42, 49, 52, 53, 57, 84 } }, { 1, new[] { 18, 23, 43, 44, 72 } }, { 2, new[] { 51, 62 } }, { 3, new[] { 26, 27, 28, 69, 70, 71 } }, { 4, new[] { 54, 55, 56 } }, { 5, new[] { 39, 40, 66 } }, { 6, new[] { 7 } }, { 7, new[] { 8, 9, 33, 47 } }, { 8, new[] { 65, 79, 95 } }, { 9, new[] { 38 } } };
+        static readonly Dictionary<int, int[]> capabilityTypes = new Dictionary<int, int[]> { { 0, new[] { 1, 4, 5, 6, 10, 19, 31, 32, 42, 49, 52, 53, 57, 84 } }, { 1, new[] { 18, 23, 43, 44, 72 } }, { 2, new[] { 51, 62 } }, { 3, new[] { 26, 27, 28, 69, 70, 71 } }, { 4, new[] { 54, 55, 56 } }, { 5, new[] { 39, 40, 66 } }, { 6, new[] { 7 } }, { 7, new[] { 8, 9, 33, 47 } }, { 8, new[] { 65, 79, 95 } }, { 9, new[] { 38 } } };
         protected PowerViewHub(string address, SOLNOTECHttp client, Action<string> console, Action<string, Exception> exception)
         {
             Address = address; _client = client; onConsole = console; onException = exception;
@@ -184,10 +184,10 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke($"PowerView {Address} shade {shade.Name} type {type} reported {reported}");
             int normalized = reported;
-            // A type listed in abf overrides the capability the hub reported; only unlisted types
-            // keep the reported value. For example, type 7 becomes 6 whatever the hub says, while
+            // A type listed in capabilityTypes overrides the capability the hub reported; only
+            // unlisted types keep the reported value. For example, type 7 becomes 6 whatever the hub says, while
             // an unlisted type reporting 3 stays 3.
-            foreach (var pair in abf) if (pair.Value.Contains(type)) { normalized = pair.Key; break; }
+            foreach (var pair in capabilityTypes) if (pair.Value.Contains(type)) { normalized = pair.Key; break; }
             // Negative reported capabilities fall back to 0, so the range checks below always see
             // a non-negative value.
             if (normalized < 0) normalized = 0;

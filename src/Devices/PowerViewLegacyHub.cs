@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
-using SOLNOTEC.Devices;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.Support;
 using Crestron.SimplSharp;
@@ -113,21 +112,21 @@ namespace SOLNOTEC.Devices
             try
             {
                 // temp variables
-                int createrVoid;
+                int code;
 
                 // get room detail report
                 if (isDiscovery)
                 {
                     // Rooms are read only on discovery, so polls keep the room names already
                     // stored.
-                    var room = get("rooms", out createrVoid, 2)?["roomData"] as JArray;
-                    if (room != null)
+                    var rooms = get("rooms", out code, 2)?["roomData"] as JArray;
+                    if (rooms != null)
                     {
                         // locked 
                         lock (_rooms)
                         {
                             // dictionary room key == room index
-                            foreach (var r in room)
+                            foreach (var r in rooms)
                             {
                                 // A room without an id lands on key 0, and a later one overwrites
                                 // it.
@@ -138,9 +137,9 @@ namespace SOLNOTEC.Devices
                 }
 
                 // get the shade list, loop response
-                var resource = get("shades", out createrVoid, 2)?["shadeData"] as JArray;
+                var resource = get("shades", out code, 2)?["shadeData"] as JArray;
                 // A 423 reply still counts as reachable, but no shade data is parsed from it.
-                if (createrVoid == 423)
+                if (code == 423)
                 {
                     return true;
                 }
@@ -153,14 +152,14 @@ namespace SOLNOTEC.Devices
                 }
 
                 // loop the resourse
-                foreach (var id in resource)
+                foreach (var entry in resource)
                 {
                     // Entries without an id get -1 and are skipped.
-                    var index = whole(id, "id", -1);
-                    if (index >= 0)
+                    var id = whole(entry, "id", -1);
+                    if (id >= 0)
                     {
                         // find existing shade
-                        var shade = find(index);
+                        var shade = find(id);
                         if (shade == null)
                         {
                             // new shades are only added on discovery
@@ -172,15 +171,15 @@ namespace SOLNOTEC.Devices
                             }
 
                             // build the object
-                            shade = new PowerViewShade(this, index, decode(text(id, "name")));
+                            shade = new PowerViewShade(this, id, decode(text(entry, "name")));
                             shade.onConsole = onConsole;
                             shade.onException = onException;
                             // The room is assigned before capability, since capability may use the
                             // room.
-                            shade.assignRoom(room(whole(id, "roomId", -1))); // room assignment before capability
+                            shade.assignRoom(room(whole(entry, "roomId", -1))); // room assignment before capability
                             // Type is -1 when the key is absent, so a missing type is told apart
                             // from type 0.
-                            capability(shade, has(id, "type") ? whole(id, "type", 0) : -1, whole(id, "capabilities", 0));
+                            capability(shade, has(entry, "type") ? whole(entry, "type", 0) : -1, whole(entry, "capabilities", 0));
 
                             // add to list
                             lock (_shades)
@@ -190,7 +189,7 @@ namespace SOLNOTEC.Devices
                         }
 
                         // read - parse report
-                        if (this.parseShade(shade, id) && !isDiscovery)
+                        if (parseShade(shade, entry) && !isDiscovery)
                         {
                             // Discovery reports nothing, so consumers get updates only from polls.
                             onUpdate?.Invoke(shade);
@@ -202,19 +201,19 @@ namespace SOLNOTEC.Devices
                 if (isDiscovery)
                 {
                     // Scenes are added on discovery; a scene already held is not added again.
-                    var scene = get("scenes", out createrVoid, 2)?["sceneData"] as JArray;
-                    if (scene != null)
+                    var scenes = get("scenes", out code, 2)?["sceneData"] as JArray;
+                    if (scenes != null)
                     {
-                        foreach (var id in scene)
+                        foreach (var entry in scenes)
                         {
-                            if (Scenes.Exists(s => s.SceneID == whole(id, "id", 0)))
+                            if (Scenes.Exists(s => s.SceneID == whole(entry, "id", 0)))
                             {
                                 continue;
                             }
 
                             // A scene without an id gets 0, and pollingUpdate looks for that id.
-                            var p = new PowerViewScene(this, whole(id, "id", 0), decode(text(id, "name")));
-                            p.assignRoom(room(whole(id, "roomId", -1)));
+                            var p = new PowerViewScene(this, whole(entry, "id", 0), decode(text(entry, "name")));
+                            p.assignRoom(room(whole(entry, "roomId", -1)));
                             p.onConsole = onConsole;
                             p.onException = onException;
 
@@ -243,29 +242,29 @@ namespace SOLNOTEC.Devices
 
         /// <summary>Shade availability check and device parser</summary>
         /// <param name="shade">Shade to update</param>
-        /// <param name="jon">Parse JSON</param>
+        /// <param name="json">Parse JSON</param>
         /// <returns>Whether a parsed value changed</returns>
-        private bool parseShade(PowerViewShade shade, JToken jon)
+        private bool parseShade(PowerViewShade shade, JToken json)
         {
             onConsole?.Invoke($"PowerViewLegacyHub: {Address}???{shade.Name}???");
             // Availability follows the online flag, and its change counts as an update.
-            var createrfalse = shade.assignAvailable(flag(jon, "online"));
-            int index, move;
-            var elastic = whole(jon, "batteryStrength", -1);
-            var power = text(jon, "powerType");
-            var kind = whole(jon, "batteryKind", 0);
+            var availableChanged = shade.assignAvailable(flag(json, "online"));
+            int index, posValue;
+            var strength = whole(json, "batteryStrength", -1);
+            var power = text(json, "powerType");
+            var kind = whole(json, "batteryKind", 0);
             shade.assignMains(power == "hardwired" || kind == 4);
             // Raw battery is scaled against 180 and capped at 100, so 90 gives 50 and 200 gives
             // 100. Mains or a raw value of zero or less gives -1.
-            shade.assignBattery(shade.isMains || elastic <= 0 ? -1 : Math.Min(100, (int)Math.Round(elastic / 180.0 * 100.0)));
+            shade.assignBattery(shade.isMains || strength <= 0 ? -1 : Math.Min(100, (int)Math.Round(strength / 180.0 * 100.0)));
             // Only battery kind 1 marks low, and mains shades never report low.
             shade.assignBatteryLow(!shade.isMains && kind == 1);
-            shade.assignSignal(whole(jon, "signalStrength", 0));
-            var pos = jon["positions"];
+            shade.assignSignal(whole(json, "signalStrength", 0));
+            var pos = json["positions"];
             if (pos != null)
             {
                 // position positions[]
-                int code;
+                int posKind;
                 int? primary = default(int?);
                 int? tiltval = default(int?);
                 // The hub reports at most two position slots, each with its own kind.
@@ -273,22 +272,22 @@ namespace SOLNOTEC.Devices
                 {
                     if (has(pos, $"posKind{index}"))
                     {
-                        code = whole(pos, $"posKind{index}", 0);
-                        move = whole(pos, $"position{index}", 0);
-                        switch (code)
+                        posKind = whole(pos, $"posKind{index}", 0);
+                        posValue = whole(pos, $"position{index}", 0);
+                        switch (posKind)
                         {
                             case cPrimary:
-                            primary = move;
+                            primary = posValue;
                             break;
                             case cTilt:
-                                tiltval = move;
+                                tiltval = posValue;
                                 break;
                             case cSecondary: // vane
                             // The vane position is only cached here, so moveShade can send it back
                             // with the next rail move.
                             lock (pVanes)
                             {
-                                pVanes[shade.ShadeID] = move;
+                                pVanes[shade.ShadeID] = posValue;
                             }
 
                             break;
@@ -303,18 +302,18 @@ namespace SOLNOTEC.Devices
                     var value = tiltval ?? primary;
                     if (value == null)
                     {
-                        return createrfalse;
+                        return availableChanged;
                     }
 
                     // Tilt-only values always go through the 180 degree folding.
-                    return shade.assignPosition(toTilt(value.Value, true), default(double?)) || createrfalse;
+                    return shade.assignPosition(toTilt(value.Value, true), default(double?)) || availableChanged;
                 }
 
                 // If only a vane slot came back, nothing is assigned and only the availability
                 // change is returned.
                 if (primary == null && tiltval == null)
                 {
-                    return createrfalse;
+                    return availableChanged;
                 }
 
                 // A missing primary reads as 0, so a tilt-only report reads as closed, or open on
@@ -328,10 +327,10 @@ namespace SOLNOTEC.Devices
                     tfloat = tiltval == null ? shade.isTiltOnClosed ? (double?)0 : default(double?) : toTilt(tiltval.Value, shade.isTilt180);
                 }
 
-                return shade.assignPosition(pfloat, tfloat) || createrfalse;
+                return shade.assignPosition(pfloat, tfloat) || availableChanged;
             }
 
-            return createrfalse;
+            return availableChanged;
         }
 
         /// <summary>Lowers hub shade report to device report</summary>
@@ -341,15 +340,15 @@ namespace SOLNOTEC.Devices
         private static double toPosition(int value, bool topDown)
         {
             // positions below the closed threshold report as closed
-            var isnull = value < cClosed ? 0.0 : Math.Min(1.0, value / 65535.0);
+            var position = value < cClosed ? 0.0 : Math.Min(1.0, value / (double)cRail);
             // Bottom-up shades map directly, while top-down shades are inverted below.
             if (!topDown)
             {
                 // For example 32768 gives about 0.5, and 400 gives 0 because it is under cClosed.
-                return isnull;
+                return position;
             }
 
-            return 1.0 - isnull;
+            return 1.0 - position;
         }
 
         /// <summary>Tilt value of vane report</summary>
@@ -362,26 +361,26 @@ namespace SOLNOTEC.Devices
             if (is180 && vane > cVanes)
             {
                 // For example 49151 folds back to about 0.5, and 65535 folds back to 0.
-                return Math.Max(0.0, (cRail - vane) / 32767.0);
+                return Math.Max(0.0, (cRail - vane) / (double)cVanes);
             }
 
             // Values above cVanes on non-180 shades cap at 1.
-            return Math.Min(1.0, vane / 32767.0);
+            return Math.Min(1.0, vane / (double)cVanes);
         }
 
         /// <summary>Build the shade motion body</summary>
         /// <param name="type">Position kind</param>
-        /// <param name="targetx">Target position</param>
-        /// <param name="tilt">Second position kind, 0 for none</param>
-        /// <param name="value">Second position value</param>
+        /// <param name="target">Target position</param>
+        /// <param name="secondKind">Second position kind, 0 for none</param>
+        /// <param name="secondValue">Second position value</param>
         /// <returns>Motion body text</returns>
-        private string motion(int type, int targetx, int tilt, int value)
+        private string motion(int type, int target, int secondKind, int secondValue)
         {
-            // tile string
-            var _tilt = tilt == 0 ? string.Empty : $",\"posKind2\":{tilt},\"position2\":{value}";
+            // second position string
+            var second = secondKind == 0 ? string.Empty : $",\"posKind2\":{secondKind},\"position2\":{secondValue}";
             // The positions object, in the shape the hub reports, that sendShade places inside the
             // JSON body.
-            return $",\"positions\":{{\"posKind1\":{type},\"position1\":{targetx}{_tilt}}}";
+            return $",\"positions\":{{\"posKind1\":{type},\"position1\":{target}{second}}}";
         }
 
         /// <summary>Shade motion commands the controller over its REST interface</summary>
@@ -392,9 +391,9 @@ namespace SOLNOTEC.Devices
         {
             // Body shape is {"shade":{"id":N + body}}, so the body must begin with its own
             // separator.
-            put($"shades/{shade.ShadeID}/", $"{{\"shade\":{{\"id\":{shade.ShadeID}{body}}}}}", out var createrVoid);
-            onConsole?.Invoke($"PowerViewLegacyHub: {Address}???{shade.Name}???{createrVoid}???");
-            if (unreachable(createrVoid))
+            put($"shades/{shade.ShadeID}/", $"{{\"shade\":{{\"id\":{shade.ShadeID}{body}}}}}", out var code);
+            onConsole?.Invoke($"PowerViewLegacyHub: {Address}???{shade.Name}???{code}???");
+            if (unreachable(code))
             {
                 // Polling straight away after an unreachable reply marks the hub lost without
                 // waiting a full interval.
@@ -403,7 +402,7 @@ namespace SOLNOTEC.Devices
             }
 
             // Only 200 and 204 count as accepted, and other codes skip the optimistic update.
-            return createrVoid == 200 || createrVoid == 204;
+            return code == 200 || code == 204;
         }
 
         /// <summary>Shade movement control</summary>
@@ -422,31 +421,31 @@ namespace SOLNOTEC.Devices
             try
             {
                 // convert to controller notation
-                string netedf;
+                string body;
                 if (shade.isTiltOnly)
                 {
                     // Tilt-only shades take the 0..1 position as a vane value, with no top-down
                     // inversion.
-                    netedf = motion(cTilt, (int)Math.Round(position * cVanes), 0, 0);
+                    body = motion(cTilt, (int)Math.Round(position * cVanes), 0, 0);
                 }
                 else
                 {
                     // For example 0.25 on a top-down shade gives round(0.75 * 65535) = 49151.
-                    var hub = (int)Math.Round((shade.isTopDown ? 1.0 - position : position) * cRail);
+                    var rail = (int)Math.Round((shade.isTopDown ? 1.0 - position : position) * cRail);
                     // keep the last reported vane position with the move
-                    bool ytx;
-                    int xty;
+                    bool hasVane;
+                    int vane;
                     lock (pVanes)
                     {
                         // The cache lock is held only for the lookup, never across the HTTP call.
-                        ytx = pVanes.TryGetValue(shade.ShadeID, out xty);
+                        hasVane = pVanes.TryGetValue(shade.ShadeID, out vane);
                     }
 
                     // Without a cached vane reading, only the rail is sent.
-                    netedf = shade.hasSecondary & ytx ? motion(cPrimary, hub, cSecondary, xty) : motion(cPrimary, hub, 0, 0);
+                    body = shade.hasSecondary & hasVane ? motion(cPrimary, rail, cSecondary, vane) : motion(cPrimary, rail, 0, 0);
                 }
 
-                if (!sendShade(shade, netedf))
+                if (!sendShade(shade, body))
                 {
                     return;
                 }
@@ -513,13 +512,12 @@ namespace SOLNOTEC.Devices
                 }
 
                 // re-read the shade
-                int temp;
                 // isReadOnly=false asks the hub for a fresh read instead of its cached state.
-                var result = get($"shades/{shade.ShadeID}/?isReadOnly=false", out temp, 1)?["shade"];
+                var result = get($"shades/{shade.ShadeID}/?isReadOnly=false", out _, 1)?["shade"];
                 if (result != null)
                 {
                     // extract current shade details and detect change
-                    if (this.parseShade(shade, result))
+                    if (parseShade(shade, result))
                     {
                         onUpdate?.Invoke(shade);
                     }
@@ -560,10 +558,10 @@ namespace SOLNOTEC.Devices
         }
 
         /// <summary>Hub polling control</summary>
-        /// <param name="hub">Polling interval in seconds</param>
-        internal override void subscribe(int hub)
+        /// <param name="seconds">Polling interval in seconds</param>
+        internal override void subscribe(int seconds)
         {
-            onConsole?.Invoke($"PowerViewLegacyHub: {Address}???{hub}???");
+            onConsole?.Invoke($"PowerViewLegacyHub: {Address}???{seconds}???");
             // Restarting replaces any earlier poller so two timers never run at once.
             pPolling?.Dispose();
             pPolling = new SOLNOTECPolling
@@ -574,7 +572,7 @@ namespace SOLNOTEC.Devices
                 backoffMaximum = 60
             };
             // Polling runs no more often than every 30 seconds, and failures back off up to 60.
-            pPolling.Start(Math.Max(30, hub)); // at least 30 seconds
+            pPolling.Start(Math.Max(30, seconds)); // at least 30 seconds
         }
 
         /// <summary>Hub polling update</summary>
@@ -589,7 +587,7 @@ namespace SOLNOTEC.Devices
 
             // device scan (populate marks the hub online, so the state before it is kept)
             var wasOnline = isOnline;
-            if (this.populate(false))
+            if (populate(false))
             {
                 // hub polling success
                 pPolling?.Succeeded();
