@@ -220,43 +220,43 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke("synchroniseShade (" + Address + ") { " + b.Name);
             
-            var operating       = whole(j, "batteryStrength", 0);
-            var powered         = whole(j, "powerStatus", -1);
+            var strength        = whole(j, "batteryStrength", 0);
+            var power           = whole(j, "powerStatus", -1);
             
             // batteryStrength values 1 and 12 are treated as mains power. Mains shades report
             // battery -1.
-            b.assignMains(operating == 1 || operating == 12);
+            b.assignMains(strength == 1 || strength == 12);
             // powerStatus maps as 3 or more to 100, 2 to 50, 1 to 20, 0 to 0, and missing or mains
             // to -1.
-            b.assignBattery(b.isMains || powered < 0
+            b.assignBattery(b.isMains || power < 0
                                 ? -1
-                                : powered >= 3 ? 100
-                                : powered == 2 ? 50
-                                : powered == 1 ? 20
+                                : power >= 3 ? 100
+                                : power == 2 ? 50
+                                : power == 1 ? 20
                                 : 0);
             
             // Low battery means powerStatus 0 or 1, and never on mains.
-            b.assignBatteryLow(!b.isMains && powered >= 0 && powered <= 1);
+            b.assignBatteryLow(!b.isMains && power >= 0 && power <= 1);
             b.assignUseCount(whole(j, "useCount", 0));
             
             bool jogging;
             
             lock(_jogging)      jogging = _jogging.Contains(b.ShadeID);
             
-            // The going flag is set false while a jog is in progress, so a re-read does not
+            // The shade is unavailable while a jog is in progress, so a re-read does not
             // override the jog state.
-            bool goingChanged   = b.assignAvailable(!jogging);
+            bool availableChanged = b.assignAvailable(!jogging);
             
-            // Both are evaluated first, so the going state is updated even when the position has
+            // Both are evaluated first, so availability is updated even when the position has
             // not changed.
-            return palpitation(b, j["position"]) || goingChanged;
+            return synchronisePosition(b, j["position"]) || availableChanged;
         }
         
         /// <summary>
         /// Decodes a 'position' object (0..1 primary, 0..1 tilt). Returns whether the
         /// shade changed.
         /// </summary>
-        private bool palpitation(PowerViewShade b, JToken position)
+        private bool synchronisePosition(PowerViewShade b, JToken position)
         {
             if(position == null)
                 return false;
@@ -339,7 +339,7 @@ namespace SOLNOTEC.Devices
             try
             {
                 // Tilt-only shades send half the requested value, which matches the fold in
-                // palpitation: 1.0 is sent as 0.5. Top-down inverts it.
+                // synchronisePosition: 1.0 is sent as 0.5. Top-down inverts it.
                 if(!(b.isTiltOnly ? put(b, "positionTilt", percentage * 0.5) : put(b, "primaryPosition", b.isTopDown ? 1 - percentage : percentage)))
                     return;
                 
@@ -425,13 +425,13 @@ namespace SOLNOTEC.Devices
             
             _reread?.Dispose();
             
-            _reread             = new SOLNOTECPolling() { onConsole = onConsole, onException = onException, onTimedout = Resolve, backoffMaximum = 60 };
+            _reread             = new SOLNOTECPolling() { onConsole = onConsole, onException = onException, onTimedout = onReread, backoffMaximum = 60 };
             _reread.Start(rereadSeconds);
         }
         
-        private void Resolve()
+        private void onReread()
         {
-            onConsole?.Invoke(string.Format("Resolve (" + Address + ") {{"));
+            onConsole?.Invoke("Resolve (" + Address + ") {");
             
             if(_closing)
                 return;
@@ -459,7 +459,7 @@ namespace SOLNOTEC.Devices
         /// </summary>
         private void connect()
         {
-            onConsole?.Invoke(string.Format("connect (" + Address + ") {{"));
+            onConsole?.Invoke("connect (" + Address + ") {");
             
             try
             {
@@ -474,7 +474,7 @@ namespace SOLNOTEC.Devices
                 _stream.onConsole       = onConsole;
                 _stream.onException     = onException;
                 
-                _stream.Link("http://" + Address, 15, cIntegration);
+                _stream.Link("http://" + Address, cTimeout, cIntegration);
                 
                 // On success the backoff resets, so the next failure waits 5 s again.
                 if(_stream.openStream(cEvents, onEvent, onStreamLost, cIdleSeconds, null))
@@ -483,8 +483,7 @@ namespace SOLNOTEC.Devices
                     return;
                 }
                 
-                var code    = status(_stream);
-                onConsole?.Invoke(string.Format("connect failed to open (" + Address + "), status {0}", code));
+                onConsole?.Invoke(string.Format("connect failed to open (" + Address + "), status {0}", status(_stream)));
                 
                 retry();
             }
@@ -510,7 +509,7 @@ namespace SOLNOTEC.Devices
         
         private void onTick()
         {
-            onConsole?.Invoke(string.Format("onTick (" + Address + ") {{"));
+            onConsole?.Invoke("onTick (" + Address + ") {");
             
             if(_closing)
                 return;
@@ -568,20 +567,20 @@ namespace SOLNOTEC.Devices
                 switch(what)
                 {
                     case "shadePosition":
-                        changed     = palpitation(b, j["position"] ?? j["data"]);
+                        changed     = synchronisePosition(b, j["position"] ?? j["data"]);
                         break;
                     
                     case "jogCompleted":
                         // A completed jog ends the jog even when no stopped event follows.
                         lock(_jogging)  _jogging.Remove(b.ShadeID);
-                        changed     = b.assignAvailable(true) | palpitation(b, j["data"]);
+                        changed     = b.assignAvailable(true) | synchronisePosition(b, j["data"]);
                         break;
                     
                     case "stopped":
                         lock(_jogging)  _jogging.Remove(b.ShadeID);
-                        // A single | ensures palpitation runs even when assignAvailable has already
-                        // reported a change.
-                        changed     = b.assignAvailable(true) | palpitation(b, j["data"]);
+                        // A single | ensures synchronisePosition runs even when assignAvailable has
+                        // already reported a change.
+                        changed     = b.assignAvailable(true) | synchronisePosition(b, j["data"]);
                         break;
                     
                     case "jogStarted":
@@ -592,10 +591,10 @@ namespace SOLNOTEC.Devices
                     case "shadeHomingFinished":
                         // Homing completion carries no position, so the shade is read directly. It
                         // is reported as changed even if that read fails.
-                        var get     = this.get("shades/" + b.ShadeID, out _, 1);
+                        var shade   = get("shades/" + b.ShadeID, out _, 1);
                         
-                        if(get != null)
-                            synchroniseShade(b, get);
+                        if(shade != null)
+                            synchroniseShade(b, shade);
                         changed     = true;
                         break;
                 }
