@@ -32,7 +32,7 @@ namespace SOLNOTEC.Devices
         private bool pTiltOnly;
 
         /// <summary>Specific controller shade options</summary>
-        private bool pTiltRst;
+        private bool pTiltOnClosed;
 
         /// <summary>Specific controller shade options</summary>
         private bool pTilt180;
@@ -145,12 +145,12 @@ namespace SOLNOTEC.Devices
         }
 
         /// <summary>Tilt only possible when closed?</summary>
-        public bool isTiltOnClosed => pTiltRst;
+        public bool isTiltOnClosed => pTiltOnClosed;
 
         /// <summary>Tilt-on-closed option (internal)</summary>
         internal void assignTiltOnClosed(bool value)
         {
-            pTiltRst = value;
+            pTiltOnClosed = value;
         }
 
         /// <summary>Tilt travels 0 degrees to 180 degrees?</summary>
@@ -229,7 +229,7 @@ namespace SOLNOTEC.Devices
         /// </summary>
         internal void assignOptions(int capability, bool hasPrimary, bool hasSecondary, bool hasVanes, bool isTiltOnClosed, bool isTilt180, bool isTopDown)
         {
-            onConsole?.Invoke($"{this.Name}: ???{capability}???{hasPrimary}???{hasSecondary}???{hasVanes}???{isTiltOnClosed}???{isTilt180}???{isTopDown}???");
+            onConsole?.Invoke($"{Name}: ???{capability}???{hasPrimary}???{hasSecondary}???{hasVanes}???{isTiltOnClosed}???{isTilt180}???{isTopDown}???");
             assignCapability(capability);
             assignPrimary(hasPrimary);
             assignSecondary(hasSecondary);
@@ -252,7 +252,7 @@ namespace SOLNOTEC.Devices
         /// <returns>Whether the reported position changed</returns>
         internal bool assignPosition(double value, double? tiltValue)
         {
-            onConsole?.Invoke($"{this.Name}: ???{value}???{tiltValue}???");
+            onConsole?.Invoke($"{Name}: ???{value}???{tiltValue}???");
 
             var clamped = clamp(value);
             // The first assignment always reports a change, and after that a move under 0.005 is
@@ -289,8 +289,8 @@ namespace SOLNOTEC.Devices
         /// <returns>Whether availability changed</returns>
         internal bool assignAvailable(bool value)
         {
-            onConsole?.Invoke($"{this.Name}: ???{value}???");
-            var changed = !(value == isAvailable);
+            onConsole?.Invoke($"{Name}: ???{value}???");
+            var changed = value != isAvailable;
             isAvailable = value;
             return changed;
         }
@@ -301,9 +301,7 @@ namespace SOLNOTEC.Devices
         internal static double clamp(double value)
         {
             // NaN passes through unchanged, since both comparisons are false.
-            return value < 0
-                ? 0.0
-: (value > 1 ? 1.0 : value);
+            return value < 0 ? 0.0 : (value > 1 ? 1.0 : value);
         }
 
         /// <summary>Open the shade</summary>
@@ -348,7 +346,7 @@ namespace SOLNOTEC.Devices
         /// <summary>Close the shade's louvers</summary>
         public override void setTiltClose()
         {
-            onConsole?.Invoke($"{this.Name}: ???{hasTilt}???");
+            onConsole?.Invoke($"{Name}: ???{hasTilt}???");
             if (hasTilt)
             {
                 pHub.tiltShade(this, 0);
@@ -359,7 +357,7 @@ namespace SOLNOTEC.Devices
         /// <param name="value">Position to move to (0, close, .. 1, open)</param>
         public override void setTiltPosition(double value)
         {
-            onConsole?.Invoke($"{this.Name}: ???{value}???{hasTilt}???");
+            onConsole?.Invoke($"{Name}: ???{value}???{hasTilt}???");
             if (hasTilt)
             {
                 pHub.tiltShade(this, clamp(value));
