@@ -54,7 +54,7 @@ namespace SOLNOTEC.SDK.PowerView.Platform {
         #region Dispose
         public override void Dispose() {
             if (onConsole != null)
-                onConsole(string.Format("DISPOSING PLATFORM"));
+                onConsole("DISPOSING PLATFORM");
             // The PowerView handler is disposed before the base so it stops raising callbacks into
             // a platform being torn down.
             pv.Dispose();
@@ -65,7 +65,7 @@ namespace SOLNOTEC.SDK.PowerView.Platform {
         #region handleDebug
         protected override void handleDebug() {
             if (onConsole != null)
-                onConsole(string.Format("APPLY DEBUG"));
+                onConsole("APPLY DEBUG");
 
             base.handleDebug();
             // Re-passes the console after base.handleDebug, so the handler uses the delegate that
@@ -79,7 +79,7 @@ namespace SOLNOTEC.SDK.PowerView.Platform {
         /// </summary>
         private void constructIO() {
             if (onConsole != null)
-                onConsole(string.Format("CONSTRUCT IO"));
+                onConsole("CONSTRUCT IO");
 
             createIO(new CPLLCIO(hasPorts, hasIP));
 
@@ -115,17 +115,17 @@ namespace SOLNOTEC.SDK.PowerView.Platform {
         /// </summary>
         private void constructHostPlatform() {
             if (onConsole != null)
-                onConsole(string.Format("CONSTRUCT HOSTPLATFORM"));
+                onConsole("CONSTRUCT HOSTPLATFORM");
 
             // Both invalid-IP and invalid-connection failures go to the same invalidIPAddress
             // handler.
-            pv.onException = new System.Action<string, System.Exception>(onException);
-            pv.onError = new System.Action<string>(onError);
-            pv.onInvalidIP = new System.Action(invalidIPAddress);
-            pv.onInvalidConnection = new System.Action(invalidIPAddress);
-            pv.onAdd = new System.Action<SOLNOTECBaseDevice>(pvAdd);
-            pv.onUpdate = new System.Action<SOLNOTECBaseDevice>(pvUpdate);
-            pv.onEnd = new System.Action(pvEnd);
+            pv.onException = onException;
+            pv.onError = onError;
+            pv.onInvalidIP = invalidIPAddress;
+            pv.onInvalidConnection = invalidIPAddress;
+            pv.onAdd = pvAdd;
+            pv.onUpdate = pvUpdate;
+            pv.onEnd = pvEnd;
             pv.setConsole(onConsole);
         }
 
@@ -255,15 +255,13 @@ namespace SOLNOTEC.SDK.PowerView.Platform {
 
                 // Shades are checked before scenes; a device of neither type gets no extension and
                 // is ignored.
-                if (item is PowerViewShade) {
-                    PowerViewShade shade = item as PowerViewShade;
+                if (item is PowerViewShade shade) {
                     // Native-shade use and the shade's hasPosition flag are passed to the paired
                     // shade.
                     extension = new CPLLCSDKPairedShade(this, shade, hasDebug, useNativeShades, shade.hasPosition);
                 }
 
-                if (item is PowerViewScene) {
-                    PowerViewScene scene = item as PowerViewScene;
+                if (item is PowerViewScene scene) {
                     extension = new CPLLCSDKPairedButton(this, scene, hasDebug);
                 }
 
@@ -280,15 +278,15 @@ namespace SOLNOTEC.SDK.PowerView.Platform {
         /// <summary>
         /// Fires off after evert device that we find -- this is only fired off when the update interval is hit (which is by default 60 seconds)
         /// </summary>
-        /// <param name="plink"></param>
-        private void pvUpdate(SOLNOTECBaseDevice plink) {
+        /// <param name="device"></param>
+        private void pvUpdate(SOLNOTECBaseDevice device) {
 
             if (onConsole != null)
-                onConsole(string.Format("{0} : UPDATE DEVICE | device={1}", "Platform", plink.ID));
+                onConsole(string.Format("{0} : UPDATE DEVICE | device={1}", "Platform", device.ID));
 
             try {
                 // Hands the polled device to the base onUpdate for matching extensions to refresh.
-                onUpdate(plink);
+                onUpdate(device);
             } catch (Exception ex) { onException("Exception in pvUpdate()", ex); }
         }
 
