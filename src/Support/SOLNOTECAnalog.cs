@@ -16,12 +16,7 @@ namespace SOLNOTEC.Support {
         /// </summary>
         public Action<string, Exception> onException;
 
-        private SOLNOTECAnalogChanged _onAnalog;
-
-        public event SOLNOTECAnalogChanged onAnalog {
-            add { _onAnalog = (SOLNOTECAnalogChanged)Delegate.Combine(_onAnalog, value); }
-            remove { _onAnalog = (SOLNOTECAnalogChanged)Delegate.Remove(_onAnalog, value); }
-        }
+        public event SOLNOTECAnalogChanged onAnalog;
 
         // This is the Crestron analog value for 0 Percent
         public const ushort Crestron0Percent = 0;                   //0x0
@@ -70,7 +65,7 @@ namespace SOLNOTEC.Support {
         /// Constructor
         /// </summary>
         public SOLNOTECAnalog() {
-            Min = SOLNOTECAnalog.Crestron0Percent;
+            Min = Crestron0Percent;
             Max = 100;
             incrementTimer = 100;
             startTimer = 250;
@@ -234,7 +229,7 @@ namespace SOLNOTEC.Support {
         /// <summary>
         /// Convert 100% based range to a Crestron Ushort value
         /// </summary>
-        /// <param name="percent">percentage value to be converted</param>
+        /// <param name="percentage">percentage value to be converted</param>
         /// <returns> Crestron value for given percentage</returns>
         /// <remarks>
         /// 0% == 0x0
@@ -245,36 +240,36 @@ namespace SOLNOTEC.Support {
         public static ushort ToCrestron(int percentage) {
             // Values outside 0-100 are clamped to the end values instead of wrapping.
             if (percentage <= 0) {
-                return SOLNOTECAnalog.Crestron0Percent;
+                return Crestron0Percent;
             }
             else if (percentage >= 100) {
-                return SOLNOTECAnalog.Crestron100Percent;
+                return Crestron100Percent;
             }
             else {
                 // Linear at 658 per percent: 50 gives 32900 and 99 gives 65142; only 100 maps to
                 // 65535.
-                return (ushort)((float)percentage * 658);
+                return (ushort)(percentage * Crestron1Percent);
             }
         }
 
         /// <summary>
         /// Convert Crestron Ushort value to 100% based range
         /// </summary>
-        /// <param name="percent">Crestron Value to be converted</param>
+        /// <param name="value">Crestron Value to be converted</param>
         /// <returns>Percentage value for given Crestron value</returns>
         /// <remarks>
         /// Same ratios as ToCrestron (see above), but scaled down.
         /// Crestron values between 1-99 will be scaled to 0.
         /// Crestron values between 65,143-65,534 will be scaled to 99.
         /// </remarks>
-        public static ushort FromCrestron(ushort percentage) {
-            if (percentage == SOLNOTECAnalog.Crestron100Percent) {
+        public static ushort FromCrestron(ushort value) {
+            if (value == Crestron100Percent) {
                 return 100;
             }
             else {
                 // Rounds to the nearest percent: 32900 gives 50, 329 gives 1, 328 gives 0; values
                 // below 65535 stop at 99, so 65535 alone maps to 100.
-                return (ushort)Math.Min(99F, (float)percentage / 658 + 0.5F);
+                return (ushort)Math.Min(99F, (float)value / Crestron1Percent + 0.5F);
             }
         }
 
@@ -296,7 +291,7 @@ namespace SOLNOTEC.Support {
             else {
                 // Linear map truncated to short: 5 on 0-10 to 0-100 gives 50. Values outside the
                 // input range give results outside the output range.
-                return (short)((float)(value - inLow) / (float)(inHigh - inLow) * (outHigh - outLow) + outLow);
+                return (short)((float)(value - inLow) / (inHigh - inLow) * (outHigh - outLow) + outLow);
             }
         }
 
@@ -305,8 +300,8 @@ namespace SOLNOTEC.Support {
         /// </summary>
         /// <param name="value">The current value to check</param>
         /// <returns>Incremented value</returns>
-        public ushort IncrementCrestron(ushort percentage) {
-            return percentage < Max ? ++percentage : percentage;
+        public ushort IncrementCrestron(ushort value) {
+            return value < Max ? ++value : value;
         }
 
         /// <summary>
@@ -314,8 +309,8 @@ namespace SOLNOTEC.Support {
         /// </summary>
         /// <param name="value">The current value to check</param>
         /// <returns>Decremented Value</returns>
-        public ushort DecrementCrestron(ushort percentage) {
-            return percentage > Min ? --percentage : percentage;
+        public ushort DecrementCrestron(ushort value) {
+            return value > Min ? --value : value;
         }
         #endregion
 
@@ -420,10 +415,10 @@ namespace SOLNOTEC.Support {
                             copyOfCrestron = _uShortValue;
                         }
                         try {
-                            if (_onAnalog != null) {
+                            if (onAnalog != null) {
                                 // A throwing handler is reported and the loop goes on, so the flag
                                 // is still cleared in finally.
-                                _onAnalog(copyOfCrestron);
+                                onAnalog(copyOfCrestron);
                             }
                         } catch (Exception ex) {
                             if (onException != null) {
