@@ -23,31 +23,15 @@ namespace SOLNOTEC.SDK.Platform {
     public class CPLLCSDKPlatformExtension : CPLLCSDKExtensionBase, IPlatformDevice, IPlatformExtension {
 
         /// <summary>
-        /// Single multicast delegate behind the onExtensionConsole event; null until the first
-        /// handler is added, so every raise checks it first.
+        /// When assigned, fires off the extension console; null until the first handler is added,
+        /// so every raise checks it first.
         /// </summary>
-        private sendString _onExtensionConsole;
-        private sendException _onExtensionException;
-
-        /// <summary>
-        /// When assigned, fires off the extension console
-        /// </summary>
-        public event sendString onExtensionConsole {
-            // Delegate.Combine with a null left side returns the handler alone, so the first
-            // subscription needs no special case.
-            add { _onExtensionConsole = (sendString)Delegate.Combine(_onExtensionConsole, value); }
-            // Removing the last handler leaves the field null again, which the null checks before
-            // raising rely on.
-            remove { _onExtensionConsole = (sendString)Delegate.Remove(_onExtensionConsole, value); }
-        }
+        public event sendString onExtensionConsole;
 
         /// <summary>
         /// When assigned, receives the exceptions of the extension
         /// </summary>
-        public event sendException onExtensionException {
-            add { _onExtensionException = (sendException)Delegate.Combine(_onExtensionException, value); }
-            remove { _onExtensionException = (sendException)Delegate.Remove(_onExtensionException, value); }
-        }
+        public event sendException onExtensionException;
 
 
         private CPLLCSDKPlatform _platform;
@@ -69,25 +53,10 @@ namespace SOLNOTEC.SDK.Platform {
         public DeviceUxCategory UxCategory { get { return _uxCategory; } set { _uxCategory = value; } }
 
         /// <summary>
-        /// Set only through hasApplied_Set, which ApplyConfigurationItems calls before the starting
-        /// callback and the base apply run.
+        /// True once the configuration has been applied to the extension; ApplyConfigurationItems
+        /// sets it before the starting callback and the base apply run.
         /// </summary>
-        private bool _hasApplied = false;
-
-        /// <summary>
-        /// True once the configuration has been applied to the extension
-        /// </summary>
-        public bool hasApplied {
-            get { return _hasApplied; }
-        }
-
-        /// <summary>
-        /// Sets the applied flag
-        /// </summary>
-        /// <param name="state"></param>
-        internal void hasApplied_Set(bool state) {
-            _hasApplied = state;
-        }
+        public bool hasApplied { get; private set; }
 
 
         /// <summary>
@@ -99,8 +68,8 @@ namespace SOLNOTEC.SDK.Platform {
 
             // With no handler attached the exception is silently dropped; nothing is rethrown to
             // the caller.
-            if (_onExtensionException != null) {
-                _onExtensionException(area, ex);
+            if (onExtensionException != null) {
+                onExtensionException(area, ex);
             }
         }
 
@@ -191,7 +160,7 @@ namespace SOLNOTEC.SDK.Platform {
         protected override ConfigurationItemErrors ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values) {
             // The flag is set and starting is raised before the base apply, so the handler runs
             // before the values are applied by the base class.
-            hasApplied_Set(true);
+            hasApplied = true;
             if (starting != null) {
                 starting(this);
             }
@@ -199,8 +168,8 @@ namespace SOLNOTEC.SDK.Platform {
         }
 
         private void toConsole(string line) {
-            if (_onExtensionConsole != null) {
-                _onExtensionConsole(line);
+            if (onExtensionConsole != null) {
+                onExtensionConsole(line);
             }
         }
 
