@@ -40,10 +40,10 @@ namespace SOLNOTEC.License
         private string pVersion = "Unknown";
 
         /// <summary>Module debug flag file</summary>
-        private SOLNOTECFileFlag pFileFlagA;
+        private SOLNOTECFileFlag pModuleFlag;
 
         /// <summary>Common debug flag file</summary>
-        private SOLNOTECFileFlag pFileFlagB;
+        private SOLNOTECFileFlag pCommonFlag;
 
         /// <summary>Initializes a new switch object</summary>
         public SOLNOTECDebugSwitch(Assembly assembly, string module, bool atStart)
@@ -87,8 +87,8 @@ namespace SOLNOTEC.License
         public void Dispose()
         {
             onConsole?.Invoke("SOLNOTECDebugSwitch.Dispose");
-            pFileFlagA?.Dispose();
-            pFileFlagB?.Dispose();
+            pModuleFlag?.Dispose();
+            pCommonFlag?.Dispose();
             Logger?.Stop();
         }
 
@@ -115,19 +115,19 @@ namespace SOLNOTEC.License
             }
 
             // module and common flag files
-            pFileFlagA = new SOLNOTECFileFlag("debug", file);
+            pModuleFlag = new SOLNOTECFileFlag("debug", file);
             // The module flag uses the assembly name, so it is set per module, while the common
             // flag covers every module.
-            pFileFlagB = new SOLNOTECFileFlag("debug", "common");
+            pCommonFlag = new SOLNOTECFileFlag("debug", "common");
 
             // setup both
-            foreach (var file_flag in new[] { pFileFlagA, pFileFlagB })
+            foreach (var flag in new[] { pModuleFlag, pCommonFlag })
             {
-                file_flag.onException = exceptionCaught;
-                file_flag.onChanged = flagChanged;
+                flag.onException = exceptionCaught;
+                flag.onChanged = flagChanged;
                 // Both flags report to one handler, and evaluate() combines them, so either one
                 // can turn debug on.
-                file_flag.Start();
+                flag.Start();
             }
         }
 
@@ -143,28 +143,28 @@ namespace SOLNOTEC.License
             onConsole?.Invoke("SOLNOTECDebugSwitch.evaluate");
 
             // debug flags
-            var console = pStart || (pFileFlagA?.isSet ?? false) || (pFileFlagB?.isSet ?? false);
+            var debug = pStart || (pModuleFlag?.isSet ?? false) || (pCommonFlag?.isSet ?? false);
 
             // debug state change check
-            if (console == isOn)
+            if (debug == isOn)
             {
                 // Unchanged state prints and raises nothing, so repeated flag events are quiet.
                 return;
             }
 
             // transition state report
-            CrestronConsole.PrintLine($"{pModule} Version {driverVersion} debug mode {(console ? "ACTIVATED" : "DEACTIVATED")}");
-            isOn = console;
+            CrestronConsole.PrintLine($"{pModule} Version {driverVersion} debug mode {(debug ? "ACTIVATED" : "DEACTIVATED")}");
+            isOn = debug;
             // The logger is started on activation but never stopped on deactivation, only in
             // Dispose.
-            if (console)
+            if (debug)
             {
                 // turn on logger if debug was started
                 startLogger();
             }
 
             // subscription
-            onChanged?.Invoke(console);
+            onChanged?.Invoke(debug);
         }
 
         /// <summary>Debug output</summary>
