@@ -10,7 +10,7 @@ using Xunit;
 
 namespace SOLNOTEC.PowerView.Tests
 {
-    /// <summary>Debug switch (job 8) and control-system version (job 9)</summary>
+    /// <summary>Debug switch and control-system version</summary>
     public class DebugTests : IDisposable
     {
         private readonly string oldFolder = SOLNOTECFileFlag.Folder;

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace SOLNOTEC.PowerView.Tests
 {
-    /// <summary>Analog level (job 10), weather sensor (job 11), interlock list (job 13)</summary>
+    /// <summary>Analog level, weather sensor, interlock list</summary>
     public class LevelTests
     {
         [Fact]
