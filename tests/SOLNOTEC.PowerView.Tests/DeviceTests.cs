@@ -305,7 +305,7 @@ namespace SOLNOTEC.PowerView.Tests
         {
             var hub = newGateway();
             var shade = capable(hub, type, -1);
-            Assert.True((bool)call(hub, typeof(PowerViewGateway), "palpitation", shade, JToken.Parse(position)));
+            Assert.True((bool)call(hub, typeof(PowerViewGateway), "synchronisePosition", shade, JToken.Parse(position)));
             Assert.Equal(expected, shade.position, 3);
             Assert.Equal(tilt, shade.tilt, 3);
         }
