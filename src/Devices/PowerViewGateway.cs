@@ -570,12 +570,8 @@ namespace SOLNOTEC.Devices
                         changed     = synchronisePosition(b, j["position"] ?? j["data"]);
                         break;
                     
+                    // A completed jog ends the jog even when no stopped event follows.
                     case "jogCompleted":
-                        // A completed jog ends the jog even when no stopped event follows.
-                        lock(_jogging)  _jogging.Remove(b.ShadeID);
-                        changed     = b.assignAvailable(true) | synchronisePosition(b, j["data"]);
-                        break;
-                    
                     case "stopped":
                         lock(_jogging)  _jogging.Remove(b.ShadeID);
                         // A single | ensures synchronisePosition runs even when assignAvailable has
